@@ -218,6 +218,7 @@ public class CYReader
         try {
             fs = new System.IO.FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
 		    DataAsFile = new StreamReader(fs);
+		    _keepChar = false;
         }
         catch (IOException x) {
             Debug.Log("CYREader.CreateFileStream: unable to open file " + path);
@@ -370,6 +371,7 @@ public class CYReader
 			switch (_parserState) {
 				case ParserStateType.start:
 					if (_currentChar == _Comment) {
+						_savedParserState = _parserState;
 						_parserState = ParserStateType.comment;
 					}
 					else if (!MemberOf(_currentChar, _Separators) && !char.IsWhiteSpace(_currentChar)) {

@@ -1,0 +1,46 @@
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine;
+using Xunit;
+
+public class ReaderTests
+{
+	// Every statement as "file:tok|tok".
+	static List<string> Read(CYReader r) {
+		List<string> l = new List<string>();
+		while (r.Next())
+			l.Add(r.CurrentFileName + ":" + string.Join("|", r.Tokens));
+		return l;
+	}
+
+	[Fact]
+	public void ReadsStatementsSeparatorsCommentsAndIncludes() {
+		string dir = Directory.CreateTempSubdirectory("cyF").FullName;
+		Application.dataPath = dir;
+		File.WriteAllText(dir + "/inc.txt", "/ included\nx = (1, 2)\n");
+		File.WriteAllText(dir + "/main.txt", "/ header\na = 1, 2 b: c / note\ninclude: inc.txt\nd(e,\n f) g\n");
+		Assert.Equal(new[] { "main.txt:a|1|2", "main.txt:b|c", "inc.txt:x|1|2", "main.txt:d|e|f", "main.txt:g" },
+			Read(new CYReader(dir + "/main.txt", false)));
+	}
+
+	[Fact]
+	public void EndOfDataKeepTokensAndInlineIncludes() {
+		// a dangling separator or a lone comment ends the data; a comment after a token keeps it
+		Assert.Empty(Read(new CYReader("a, b,", true)));
+		Assert.Empty(Read(new CYReader("/ only a comment", true)));
+		Assert.Equal(new[] { "datastring:x" }, Read(new CYReader("x / c", true)));
+		// KeepTokens shows the same statement again
+		CYReader r = new CYReader("p = 1 q", true);
+		r.Next();
+		r.KeepTokens();
+		Assert.True(r.Next());
+		Assert.Equal("p|1", string.Join("|", r.Tokens));
+		// an include that cannot be opened is read inline up to end-include
+		Application.logToConsole = false;
+		Application.dataPath = Directory.CreateTempSubdirectory("cyF").FullName;
+		Assert.Equal(new[] { "missing.txt:q", "datastring:s" },
+			Read(new CYReader("include: missing.txt\nq end-include s", true)));
+		// an include without a name stops the reader
+		Assert.Empty(Read(new CYReader("include\n", true)));
+	}
+}
