@@ -555,6 +555,19 @@ public class CYWayPoint : PointBase
 	}
 	#endregion Calculations
 
+	//The route's setup: links and arrival directions when created, the RZVs once every
+	//way point has sorted its links.
+	void Awake()
+	{
+		SortLinks();
+		SetArrivalDirections();
+	}
+
+	void Start()
+	{
+		SetRendezvousPoints();
+	}
+
 	#region OnDrawGizmos
 	protected void OnDrawGizmos()
 	{

@@ -26,13 +26,13 @@ public partial class ShipAIBase : MonoBehaviour
 			case ActionEnum.inspect:
 				recover = true;
 				Squad.ReceiveInspectReport(this);
-				Reset();
+				Reset(true, true);
 				break;
 
 			case ActionEnum.disengage:
 				recover = true;
 				DoReengage();
-				Reset();
+				Reset(true, true);
 				break;
 
 			case ActionEnum.search:
@@ -43,7 +43,7 @@ public partial class ShipAIBase : MonoBehaviour
 				}
 				else
 				{
-					Reset();
+					Reset(true, true);
 				}
 				break;
 
@@ -419,7 +419,7 @@ public partial class ShipAIBase : MonoBehaviour
 		}
 		else if (Target == null && TargetStatus > TargetStatusEnum.clear)
 		{
-			Reset(true);
+			Reset(true, true);
 		}
 
 		// The outer check lets flee enter, but the inner check skips it for the simple AI, so

@@ -1,5 +1,4 @@
 using UnityEngine;
-using Pathfinding;
 using Valrinix;
 
 public partial class ShipAIBase : MonoBehaviour
@@ -267,7 +266,7 @@ public partial class ShipAIBase : MonoBehaviour
         {
           // The ship heads back while the return timer runs or while it is more than 6 units from
           // its original post; otherwise it holds the post.
-          if (_returnTimer.Running() || MyTransform.Distance(OriginalPosition) > 6)
+          if (CYTimer.Running(_returnTimer) || MyTransform.Distance(OriginalPosition) > 6)
           {
             action = ActionEnum.returntopost;
           }
@@ -282,7 +281,7 @@ public partial class ShipAIBase : MonoBehaviour
     {
       // The order of these checks is priority: an active flee timer outranks everything, then
       // reporting, trigger, and cover only when the sensor list is empty.
-      if (CurrentAction == ActionEnum.flee && _fleeTimer.Running())
+      if (CurrentAction == ActionEnum.flee && CYTimer.Running(_fleeTimer))
       {
         action = ActionEnum.flee;
       }
@@ -332,7 +331,7 @@ public partial class ShipAIBase : MonoBehaviour
             }
             else
             {
-              if (_returnTimer.Running() || MyTransform.Distance(OriginalPosition) > 6)
+              if (CYTimer.Running(_returnTimer) || MyTransform.Distance(OriginalPosition) > 6)
               {
                 action = ActionEnum.returntopost;
               }
@@ -391,7 +390,7 @@ public partial class ShipAIBase : MonoBehaviour
               {
                 // An expired inspect timer with no sensors selects no action at all.
                 if (_sensorList.Count > 0 ||
-                    (_previousAction == ActionEnum.aware && _inspectTimer.Running()))
+                    (_previousAction == ActionEnum.aware && CYTimer.Running(_inspectTimer)))
                 {
                   if (_sensorList.Count == 0 || _sensorList[0].Aware)
                   {
@@ -408,8 +407,8 @@ public partial class ShipAIBase : MonoBehaviour
         }
       }
     }
-    if (CYTraceManager.TraceAction(CYTraceManager.ActionEnum.selection, gameObject) ||
-       (CYTraceManager.TraceAction(CYTraceManager.ActionEnum.selectionChange, gameObject) && action != _previousAction))
+    if (CYTraceManager.TraceAction(2, gameObject) ||
+       (CYTraceManager.TraceAction(1, gameObject) && action != _previousAction))
     {
       if (action == _previousAction)
       {
@@ -496,7 +495,7 @@ public partial class ShipAIBase : MonoBehaviour
     }
     else if (WaitForThreat(true))
     {
-      MOVER.MoveTo(LastTargetPosition, PatrolSpeed, autoBoost: false);
+      MOVER.MoveTo(LastTargetPosition, PatrolSpeed, _brakeSpeed);
       return;
     }
     _waitingForThreat = false;
@@ -582,7 +581,7 @@ public partial class ShipAIBase : MonoBehaviour
       if (!Squad.Background && (CYLeash.ObeyLeash(Squad.Leash, MyPosition, Target)))
       {
         _attackPhase = AttackEnum.leash;
-        MOVER.Reset(rotate: true);
+        MOVER.Reset(true);
         MOVER.StopMoving(_brakeSpeed);
       }
       #endregion
@@ -626,11 +625,11 @@ public partial class ShipAIBase : MonoBehaviour
             else
             {
               _attackPhase = AttackEnum.radial;
-              MOVER.MoveTo(_bridgingPosition, CombatSpeed, brakeSpeed: _brakeSpeed, autoBoost: false);
+              MOVER.MoveTo(_bridgingPosition, CombatSpeed, brakes: _brakeSpeed);
               if (MOVER.TargetReached)
               {
                 _bridgingPosition = Vector3.zero;
-                MOVER.Reset(rotate: true);
+                MOVER.Reset(true);
                 MOVER.LookAtPosition(_radialPosition == Vector3.zero ? LastTargetPosition : _radialPosition);
               }
               else
@@ -650,12 +649,12 @@ public partial class ShipAIBase : MonoBehaviour
           if (!done && _outOfPosition)
           {
             _attackPhase = AttackEnum.radial;
-            MOVER.MoveTo(_radialPosition, CombatSpeed, brakeSpeed: _brakeSpeed, autoBoost: false);
+            MOVER.MoveTo(_radialPosition, CombatSpeed, brakes: _brakeSpeed);
             if (MOVER.TargetReached)
             {
               _outOfPosition = false;
               _radialPosition = Vector3.zero;
-              MOVER.Reset(rotate: true);
+              MOVER.Reset(true);
               MOVER.LookAtPosition(LastTargetPosition);
             }
             else
@@ -724,16 +723,16 @@ public partial class ShipAIBase : MonoBehaviour
     if (!Squad.Background && CYLeash.ObeyLeash(Squad.Leash, MyPosition, Target))
     {
       _attackPhase = AttackEnum.leash;
-      MOVER.Reset(rotate: true);
+      MOVER.Reset(true);
       MOVER.StopMoving(_brakeSpeed);
       MOVER.LookAtPosition(LastTargetPosition);
       return;
     }
 
-    MOVER.MoveTo(Target, CombatSpeed, brakeSpeed: _brakeSpeed);
+    MOVER.MoveTo(Target, CombatSpeed, brakes: _brakeSpeed);
     if (MOVER.TargetReached)
     {
-      MOVER.Reset(rotate: true);
+      MOVER.Reset(true);
       MOVER.StopMoving(_brakeSpeed);
       MOVER.LookAtPosition(Target);
     }
@@ -749,10 +748,10 @@ public partial class ShipAIBase : MonoBehaviour
     {
       _attackPhase = AttackEnum.retreat;
     }
-    MOVER.MoveAway(position, TargetStatus >= TargetStatusEnum.seen ? CombatSpeed : SearchSpeed, brakeSpeed: _brakeSpeed);
+    MOVER.MoveAway(position, TargetStatus >= TargetStatusEnum.seen ? CombatSpeed : SearchSpeed, brakes: _brakeSpeed);
     if (MOVER.TargetReached)
     {
-      MOVER.Reset(rotate: true);
+      MOVER.Reset(true);
       MOVER.LookAtPosition(LastTargetPosition);
     }
     if (TargetStatus >= TargetStatusEnum.seen && MOVER.TryBoost(BoostSpaceShort, true))
@@ -766,7 +765,7 @@ public partial class ShipAIBase : MonoBehaviour
     if (_attackPhase != AttackEnum.attack)
     {
       _attackPhase = AttackEnum.attack;
-      MOVER.Reset(rotate: true);
+      MOVER.Reset(true);
       if (SecondaryWeapon)
       {
         // With a secondary weapon the ship brakes for 0.25 s after starting a rear attack, and
@@ -779,9 +778,9 @@ public partial class ShipAIBase : MonoBehaviour
     // beyond half of it while the mover is already in predict mode.
     if (Distance > RetreatRange || Distance > RetreatRange * 0.5f && MOVER.predictMode)
     {
-      MOVER.MoveToPredict(Target, Entity, CombatSpeed, brakeSpeed: _brakeSpeed, direction: CYMover.DirectionEnum.Forward);
+      MOVER.MoveToPredict(Target, Entity, CombatSpeed, brakes: _brakeSpeed, dir: CYMover.DirectionEnum.Forward);
     }
-    else if (_brakeTimer.Running() || stay)
+    else if (CYTimer.Running(_brakeTimer) || stay)
     {
       MOVER.StopMoving(_brakeSpeed);
     }
@@ -793,7 +792,7 @@ public partial class ShipAIBase : MonoBehaviour
     {
       if (Distance < RetreatRange)
       {
-        TryToShoot(((int)WeaponTypeEnum.secondary), force: true);
+        TryToShoot(((int)WeaponTypeEnum.secondary));
       }
       // Returning true tells the caller this frame's shot was handled here, or else skipped, so
       // the caller does not also fire the primary.
@@ -844,7 +843,7 @@ public partial class ShipAIBase : MonoBehaviour
       if (!Squad.Background && CYLeash.ObeyLeash(Squad.Leash, MyPosition, Target))
       {
         _attackPhase = AttackEnum.leash;
-        MOVER.Reset(rotate: true);
+        MOVER.Reset(true);
         MOVER.StopMoving(_brakeSpeed);
       }
       #endregion
@@ -889,12 +888,12 @@ public partial class ShipAIBase : MonoBehaviour
             _attackPhase = AttackEnum.radial;
             // The arc is lateral and predicts the target's motion, so the ship swings around to
             // its radial slot instead of driving straight through the target's line.
-            MOVER.ArcToPredict(_radialPosition, Target, Entity, CombatSpeed, brakeSpeed: _brakeSpeed, direction: CYMover.DirectionEnum.Lateral);
+            MOVER.ArcToPredict(_radialPosition, Target, Entity, CombatSpeed, brakes: _brakeSpeed, dir: CYMover.DirectionEnum.Lateral);
             if (MOVER.TargetReached)
             {
               _outOfPosition = false;
               _radialPosition = Vector3.zero;
-              MOVER.Reset(rotate: true);
+              MOVER.Reset(true);
               MOVER.LookAtPosition(Target.position);
             }
             else

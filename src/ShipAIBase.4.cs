@@ -762,7 +762,7 @@ public partial class ShipAIBase : MonoBehaviour
 		else
 		{
 			// turn toward current index
-			MOVER.LookAtPosition(_sensorList[_sensorIndex].Location, CYMover.DirectionEnum.Space);
+			MOVER.LookAtPosition(_sensorList[_sensorIndex].Location, CYMover.DirectionEnum.none);
 
 			if (CYTraceManager.TraceAction(3, gameObject))
 				CYTraceManager.TraceLine(gameObject, "Turning toward potential target");
@@ -804,7 +804,7 @@ public partial class ShipAIBase : MonoBehaviour
 			if (MOVER.PathGoesThroughThreat(_blockingThreat))
 			{
 				JustWait();
-				MOVER.LookAtPosition(Destination, CYMover.DirectionEnum.Space);
+				MOVER.LookAtPosition(Destination, CYMover.DirectionEnum.none);
 				SweepSearchLight(45f, 0.5f);
 				return;
 			}
@@ -824,7 +824,7 @@ public partial class ShipAIBase : MonoBehaviour
 			CYTraceManager.WarningLine(gameObject, message);
 			Debug.LogWarning(CYTraceManager.FormatConsoleMessage(gameObject, message));
 
-			Squad.SetTargetStatus(TargetStatusEnum.Lost);
+			Squad.SetTargetStatus(TargetStatusEnum.lost);
 
 			return;
 		}

@@ -187,11 +187,11 @@ public partial class ShipAIBase : MonoBehaviour
 		S.ReceiveTargetReport(TargetRecord,Squad);
 		Squad.CancelReporting();
 		Squad.SetTargetStatus(TargetStatusEnum.losLost);
-		Squad.SetDestinations(LastTargetPosition);
+		Squad.SetDestinations(LastTargetPosition, true);
 		Squad.SetShipActions(ActionEnum.none);
 		S.AbsorbSquad(Squad);
 
-		if (CYTraceManager.TraceAction(ActionEnum.report,gameObject))
+		if (CYTraceManager.TraceAction(1,gameObject))
 			CYTraceManager.TraceLine(gameObject,"REPORTED");
 	}
 
@@ -433,7 +433,7 @@ public partial class ShipAIBase : MonoBehaviour
 
 		// Within range, or with no range rule, the ship guards the midpoint; for subject 40 units
 		// from target, it sits 20 out.
-		if (axis.magnitude < Protect.Range || Protect.RangeFrom == ProtectAssignment.RangeFromEnum.none)
+		if (axis.magnitude < Protect.Range || Protect.RangeFrom == ProtectAssignment.RangeFromEnum.split)
 		{
 			axis *= 0.5f;
 			dp = subjectPosition + axis;
@@ -725,7 +725,7 @@ public partial class ShipAIBase : MonoBehaviour
 		else
 			MOVER.KeepDistance(LastTargetPosition,range - 4.0f,range + 4.0f,0.5f,brakes);
 
-		if (CYTraceManager.TraceAction(ActionEnum.hold,gameObject))
+		if (CYTraceManager.TraceAction(3,gameObject))
 			CYTraceManager.TraceLine(gameObject,"Holding");
 	}
 

@@ -877,7 +877,7 @@ public partial class ShipAIBase : MonoBehaviour
 	{
 		// Squad-wide requests are forwarded only in automatic mode. The manual variant also allows
 		// other modes but never.
-		if (Squad.NoSimpleAI || CYSimpleAI.Mode != CYSimpleAI.ActiveEnum.automatically)
+		if (Squad.NoSimpleAI || CYSimpleAI.Mode != CYSimpleAI.ActiveEnum.auto)
 			return;
 		// The squad is notified only when the request actually changes.
 		if (_simpleAIRequested != status)

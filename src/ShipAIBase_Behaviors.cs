@@ -402,7 +402,7 @@ public partial class ShipAIBase : MonoBehaviour
         _waitingForThreat = false;
         if (Destination == Vector3.zero)
         {
-            SetDestination(LastTargetPosition);
+            SetDestination(LastTargetPosition, true);
         }
         MoveAsSquad(Destination, ChaseSpeed, false, CYSoldierSquad.FormationEnum.none);
         // Only the leader declares the target lost, and only once the rally timer has run out
@@ -934,7 +934,7 @@ public partial class ShipAIBase : MonoBehaviour
         }
         if (Destination == Vector3.zero && Squad.PursuitDestination != null)
         {
-            SetDestination(Squad.PursuitDestination);
+            SetDestination(Squad.PursuitDestination, true);
         }
         MoveAsSquad(Destination, ChaseSpeed, false, CYSoldierSquad.FormationEnum.none);
         if (MOVER.TargetReached)

@@ -42,7 +42,7 @@ public class ShipDataRecord {
 	public int MaxToDisengage = 10;
 	public int MaxDisengaged = 1;
 	public bool DefendDisengaged = true;
-	public ProtectAssignment.RangeFromEnum DefendRangeFrom = ProtectAssignment.RangeFromEnum.Self;
+	public ProtectAssignment.RangeFromEnum DefendRangeFrom = ProtectAssignment.RangeFromEnum.subject;
 	public float DefendRange = 15;
 	public bool DefendStopTargetDestroyed = true;
 	public bool DefendStopTargetLOS = false;

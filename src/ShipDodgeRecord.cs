@@ -3,7 +3,7 @@ using UnityEngine;
 // compute the dodge for this ship
 public class ShipDodgeRecord
 {
-	public enum AngleEnum : byte {none=0, parallel=1, perpendicular=2}
+	public enum AngleEnum : byte {none=0, parallel=1, perpendicular=2, any=3}
 	public enum DirectionEnum : byte {none=0, forward=1, backward=2, left=3, right=4}
 	
 	public Maneuver Dodge;

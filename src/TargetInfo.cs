@@ -3,7 +3,7 @@ using UnityEngine;
 
 public class TargetInfo
 {
-	public enum TargetEnum : byte {none=0, player=1, decoy=2, enemy=3, missile=4, bug=5}
+	public enum TargetEnum : byte {none=0, player=1, decoy=2, enemy=3, missile=4, bug=5, stray=6}
 	
 	private List<Transform> _targets = new List<Transform>();
 	public List<Transform> Targets

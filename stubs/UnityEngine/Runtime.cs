@@ -204,6 +204,19 @@ namespace UnityEngine
 			return !b._destroyed && b.enabled && b.gameObject.activeInHierarchy;
 		}
 
+		/// <summary>
+		/// Takes a game object and its children out of the scene, as a prefab asset of the project: it gets no
+		/// messages and no query finds it; Object.Instantiate puts copies of it into the scene.
+		/// </summary>
+		public static void MakePrefab (GameObject go) {
+			foreach (Transform t in go.GetComponentsInChildren<Transform> (true)) {
+				Objects.Remove (t.gameObject);
+			}
+			foreach (MonoBehaviour b in go.GetComponentsInChildren<MonoBehaviour> (true)) {
+				_behaviours.Remove (b);
+			}
+		}
+
 		/// <summary>Runs one frame of dt seconds.</summary>
 		public static void Step (float dt) {
 			_inFrame = true;

@@ -1,0 +1,9 @@
+namespace Valrinix {
+	public enum PathStatusEnum
+	{
+		None,
+		WaitOnPathCalc,
+		Done,
+		Error
+	}
+}
