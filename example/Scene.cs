@@ -8,10 +8,11 @@ public static class Scene
 
 	/// <summary>
 	/// A new scene: the project's layers, the scene-level setup that loads the data files of
-	/// Application.dataPath, one EncounterRoster and one CYSimpleAI.
+	/// Application.dataPath, one EncounterRoster and one CYSimpleAI; then the scene counts as loaded.
 	/// </summary>
 	public static void Create (bool tracing = false) {
 		Engine.Reset ();
+		CYSoldierSquad.LevelOver ();
 		CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
 		string[] layers = { "Player", "Enemies", "Asteroids", "Obstacles", "Threats", "MovingThreats" };
 		for (int i = 0; i < layers.Length; i++) {
@@ -22,6 +23,7 @@ public static class Scene
 		go.SetActive (true);
 		new GameObject ("EncounterRoster").AddComponent<EncounterRoster> ();
 		new GameObject ("SimpleAI").AddComponent<CYSimpleAI> ();
+		Engine.LevelLoaded ();
 	}
 
 	// Objects are built inactive and woken once their fields are set, as the engine wakes loaded objects.

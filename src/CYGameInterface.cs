@@ -150,8 +150,9 @@ public class CYGameInterface : MonoBehaviour, ICYGameInterface
 
 	public Transform MyTransform { get { return transform; } }
 	public Vector3 MyVelocity { get { return _velocity; } }
-	// background ships fly below the playing plane, as background squads do
-	public bool Background { get { return transform.position.y < 0f; } }
+	// background ships fly below the playing plane, as background squads do; the mover keeps a
+	// ship within 1 of its plane
+	public bool Background { get { return transform.position.y < -1f; } }
 	public bool IsKinematic { set { _kinematic = value; } }
 	public float DeltaTime { get { return _deltaTime > 0f ? _deltaTime : Time.deltaTime; } }
 	public float TopSpeed { get { return MaxSpeed; } }
@@ -195,8 +196,8 @@ public class CYGameInterface : MonoBehaviour, ICYGameInterface
 	public void ToggleSimpleAI(bool on)
 	{
 		_simpleAI = on;
-		if (on)
-			_velocity = Vector3.zero;
+		// the velocity measured from the simple AI's jumps is no speed to fly on with
+		_velocity = Vector3.zero;
 	}
 
 	public void CapThrust(float cap) { _thrustCap = Mathf.Abs(cap); }

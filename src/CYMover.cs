@@ -1125,6 +1125,9 @@ public class CYMover : MonoBehaviour
 			
 		if(_simpleAI)
 		{
+			// time since the last simple update, as the ship runs only on its frame slot
+			_simpleAIElapsed=Time.time-_lastUpdateTime;
+			_lastUpdateTime=Time.time;
 			SetSpeedSimple();
 			SetRanges();
 		}
@@ -1209,6 +1212,9 @@ public class CYMover : MonoBehaviour
 				}
 			}
 		}
+		// An away move is not near or past a point to arrive at: it goes on along new away paths.
+		if(_moveType==MoveTypeEnum.Away)
+			_targetApproach=_targetReached=false;
 		
 		//check inclusion of non-ship destination within stationary threat
 		if(_target==null)
@@ -2403,6 +2409,7 @@ public class CYMover : MonoBehaviour
 		_reporting=false;
 		_coastToStop=false;
 		
+		_moveType=MoveTypeEnum.None;
 		_target=null;
 		_entity=null;
 		
@@ -2454,16 +2461,8 @@ public class CYMover : MonoBehaviour
 	void LateUpdate()
 	{
 		//count down timer for path calculation completion
-		if(_pathCalcTimer>_pathCalcTimeLimit)
+		if(_pathCalcTimer>0)
 			_pathCalcTimer--;
-		
-		//update time measurements for the simple AI
-		if(_simpleAI)
-		{
-			// The elapsed time is consumed by UpdatePathing on the next update.
-			_simpleAIElapsed=Time.time-_lastUpdateTime;
-			_lastUpdateTime=Time.time;
-		}
 	}
 	
 	static CYMover()

@@ -390,8 +390,7 @@ public class CYShipData {
 				continue;
 			}
 
-			// Any ShipDataEnum name counts as a property here. Names that SetProperty has no case
-			// for are accepted without an error and store nothing.
+			// Any ShipDataEnum name counts as a property here.
 			if (Enum.IsDefined(typeof(ShipDataEnum), cyr.Token0)) {
 				if (curData == null) {
 					Debug.LogError(string.Format("CYShipData.Setup: no ship profile for property '{0}'", cyr.Token0));
@@ -747,14 +746,19 @@ public class CYShipData {
 			break;
 
 		case ShipDataEnum.PatrolSpeed:
+			data.PatrolSpeed = GetFloatValue(profile, propertyToken, valueToken);
 			break;
 		case ShipDataEnum.SearchSpeed:
+			data.SearchSpeed = GetFloatValue(profile, propertyToken, valueToken);
 			break;
 		case ShipDataEnum.ChaseSpeed:
+			data.ChaseSpeed = GetFloatValue(profile, propertyToken, valueToken);
 			break;
 		case ShipDataEnum.CombatSpeed:
+			data.CombatSpeed = GetFloatValue(profile, propertyToken, valueToken);
 			break;
 		case ShipDataEnum.ReverseSpeed:
+			data.ReverseSpeed = GetFloatValue(profile, propertyToken, valueToken);
 			break;
 
 		case ShipDataEnum.BoredInterval:

@@ -1118,7 +1118,7 @@ public class CYSoldierSquad : MonoBehaviour, CYPoolableType {
 	}
 
 	void WeedThreats() {
-		if (CYTimer.Done (_weedThreatsTimer)) {
+		if (CYTimer.Running (_weedThreatsTimer)) {
 			return;
 		}
 		CYTimer.Set (ref _weedThreatsTimer, _weedThreatsInterval);
@@ -1261,7 +1261,7 @@ public class CYSoldierSquad : MonoBehaviour, CYPoolableType {
 				}
 				if (blast) {
 					foreach (ShipAIBase s in _ships) {
-						if (s.TriggeredThreat == null && !s.HaveTargetRecord && s.TargetStatus > ShipAIBase.TargetStatusEnum.inrange && s.CurrentAction == ShipAIBase.ActionEnum.none && !s.PerformingManeuver && s.LOS.HasLOSDetail (t.MyTransform, s.AttackRange)) {
+						if (s.TriggeredThreat == null && !s.HaveTargetRecord && s.TargetStatus > ShipAIBase.TargetStatusEnum.inrange && s.CurrentAction == ShipAIBase.ActionEnum.attack && !s.PerformingManeuver && s.LOS.HasLOSDetail (t.MyTransform, s.AttackRange)) {
 							// The chance roll gates the blast. A failed roll or a recovering dice
 							// ends the search for this hazard, so no other ship tries it this
 							// pass.
@@ -1412,7 +1412,7 @@ public class CYSoldierSquad : MonoBehaviour, CYPoolableType {
 		if (_centerpoint.Distance (Target) < Leader.ViewRange) {
 			count = _ships.Count - count;
 			for (int i = 0; i < count; i++) {
-				ShipAIBase s = _ships[i];
+				ShipAIBase s = _ships[0];
 				squad.TransferMember (s, this);
 				s.Transfer (squad);
 				s.Reset (false, true);
@@ -2293,7 +2293,7 @@ public class CYSoldierSquad : MonoBehaviour, CYPoolableType {
 		// maximum exceeds the minimum.
 		if (MaxRadialSearchAngle > MinRadialSearchAngle) {
 			float turn = CYDice.NextFloat (MinRadialSearchAngle, MaxRadialSearchAngle);
-			if (CYDice.Next (1) == 0) {
+			if (CYDice.Next (2) == 0) {
 				turn = -turn;
 			}
 			direction = direction.Rotate (turn);
@@ -2588,7 +2588,8 @@ public class CYSoldierSquad : MonoBehaviour, CYPoolableType {
 	internal void UpdateTacticalPositions (Vector3 position, int rank) {
 		// Ranks led by a hit-and-run ship are skipped here, because they use the approach, attack
 		// and retreat cycle instead.
-		if (GetShipCount (rank) < 1 || CYTimer.Running (_tacticalTimers[rank]) || RankLeader (rank).CurrentTacticalType == ShipAIBase.ShipTypeEnum.barracuda) {
+		// A rank of one ship is skipped too: it cannot surround, and would get a new post each time.
+		if (GetShipCount (rank) < 2 || CYTimer.Running (_tacticalTimers[rank]) || RankLeader (rank).CurrentTacticalType == ShipAIBase.ShipTypeEnum.barracuda) {
 			return;
 		}
 		CYTimer.Set (ref _tacticalTimers[rank], RadialInterval);
@@ -3756,7 +3757,7 @@ public class CYSoldierSquad : MonoBehaviour, CYPoolableType {
 				base.Recycle (obj);
 				return;
 			}
-			UnityEngine.Object.Destroy (obj);
+			UnityEngine.Object.Destroy (obj.gameObject);
 		}
 	}
 }

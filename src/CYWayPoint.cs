@@ -114,11 +114,11 @@ public class CYWayPoint : PointBase
 	{
 		if (forward)
 		{
-			return YesForward && Mode == ModeEnum.split;
+			return YesForward && Forward.Length > 1 && Mode == ModeEnum.split;
 		}
 		else
 		{
-			return YesBackward && Mode == ModeEnum.split;
+			return YesBackward && Backward.Length > 1 && Mode == ModeEnum.split;
 		}
 	}
 	#endregion Checks

@@ -281,7 +281,7 @@ public partial class ShipAIBase : MonoBehaviour
     {
       // The order of these checks is priority: an active flee timer outranks everything, then
       // reporting, trigger, and cover only when the sensor list is empty.
-      if (CurrentAction == ActionEnum.flee && CYTimer.Running(_fleeTimer))
+      if (CurrentAction == ActionEnum.flee && (CYTimer.Running(_fleeTimer) || _fleeTimer == 0))
       {
         action = ActionEnum.flee;
       }

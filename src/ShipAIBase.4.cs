@@ -399,11 +399,10 @@ public partial class ShipAIBase : MonoBehaviour
 
 		if (Destination == Vector3.zero)
 		{
-			// HidingPoint is either a raw position or an object with MyPosition; this cast assumes
-			// it is a CYWayPoint when it is not a Vector3.
+			// HidingPoint is either a raw position or a CYHidingPoint.
 			Destination = (HidingPoint is Vector3)
 				? (Vector3) HidingPoint
-				: (HidingPoint as CYWayPoint).MyPosition;
+				: (HidingPoint as CYHidingPoint).MyPosition;
 		}
 
 		MOVER.MoveTo(Destination, SearchSpeed, _brakeSpeed, true);

@@ -997,6 +997,8 @@ public partial class ShipAIBase : MonoBehaviour
     _useBoost = false;
     _localTargetIsShared = false;
     Disengaged = false;
+    // A reset skips AttackReset, so the attack's clear path goes here.
+    CancelClearPath(false);
 
     RADIAL.ClearCover();
 

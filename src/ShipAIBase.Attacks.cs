@@ -40,6 +40,7 @@ public partial class ShipAIBase : MonoBehaviour
 				{
 					_attackPhase = AttackEnum.hold;
 					MOVER.StopMoving(_brakeSpeed);
+					MOVER.LookAtPosition(Target.position,_targetSide);
 				}
 				else
 				{
@@ -131,9 +132,11 @@ public partial class ShipAIBase : MonoBehaviour
 				}
 				else
 				{
+					// The side that fires (the nose, or the broadside) is kept on the target.
 					_attackPhase = reverse && Distance < RetreatRange ? AttackEnum.reverse : (_doStandoff ? AttackEnum.standoff : AttackEnum.hold);
-					if (reverse)
-						MOVER.KeepDistance(Target,RetreatRange,AttackRange,ReverseSpeed,_brakeSpeed);
+					MOVER.LookAtPosition(Target.position,_targetSide);
+					if (_attackPhase == AttackEnum.reverse && LOS.HaveSpaceDetail(MyPosition,MyPosition - Target.position,CINFO.ExtentZ + 4.0f,0.0f))
+						MOVER.ThrustFromTargetDir(ReverseSpeed,_targetSide);
 					else
 						MOVER.StopMoving(_brakeSpeed);
 					// A rank mate holding close on the same bearing sends this ship to another radial.

@@ -132,6 +132,8 @@ public partial class ShipAIBase : MonoBehaviour
 				if (CYTraceManager.WarningsInConsole)
 					Debug.LogWarning(CYTraceManager.FormatConsoleMessage(gameObject,WarningMessage));
 			}
+			if (sai.Squad == null)
+				continue;
 
 			if (sai.Squad == Squad)
 				continue;
@@ -287,7 +289,7 @@ public partial class ShipAIBase : MonoBehaviour
 		}
 
 		// The first index whose conditions both pass wins, so order in TacticalTypes sets
-		// priority; if none pass, index stays -1.
+		// priority; if none pass, index stays -1 and the current tactic is kept.
 		int index = -1;
 		for (int i = 0; i < TacticalTypes.Length; i++)
 		{
@@ -303,7 +305,7 @@ public partial class ShipAIBase : MonoBehaviour
 
 		// Any change of tactic drops the cached radial, bridging and cover positions, since they
 		// were computed for the old tactic.
-		if (index != _tacticalIndex)
+		if (index >= 0 && index != _tacticalIndex)
 		{
 			_outOfPosition = false;
 			_radialPosition = Vector3.zero;

@@ -733,6 +733,7 @@ public partial class ShipAIBase : MonoBehaviour
 	{
 		// This goes through Squad, so it requires Squad to be non-null.
 		Squad.CreateCombatSquad(this, TargetInfo.NewTargetInfo(target, type, status));
+		Squad.SetTargetStatus(status);	// a split squad took the status of the squad it left
 	}
 	//
 	//	Assignment property

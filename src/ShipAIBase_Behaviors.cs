@@ -326,13 +326,13 @@ public partial class ShipAIBase : MonoBehaviour
     /// <summary>Run away from a known threat until timer expires</summary>
     void Flee()
     {
-        if (_previousAction != ActionEnum.flee)
+        // A squad ordered to flee (SetShipActions) enters with the timer not yet started.
+        if (_previousAction != ActionEnum.flee || _fleeTimer == 0)
         {
             MOVER.RotateSpeed = 1f;
             MOVER.WaitingMoveMode = CYMover.WaitMovesEnum.away;
             MOVER.WaitingMoveObject = Target;
             _brakeSpeed = 0.25f;
-            _useBoost = true;
             if (CYTraceManager.TraceGeneral(1, gameObject))
             {
                 CYTraceManager.TraceLine(gameObject, "Leaving {0}", Squad);
@@ -341,6 +341,7 @@ public partial class ShipAIBase : MonoBehaviour
             // reset applies to the ship in its new squad.
             Squad.CreateFleeSquad(this);
             Reset(false, false);
+            _useBoost = true;	// after Reset, which clears it
             // Fleeing lasts 25 seconds. After that the ship stops issuing moves, and simple AI
             // never moves here at all.
             CYTimer.Set(ref _fleeTimer, 25f);
@@ -781,9 +782,9 @@ public partial class ShipAIBase : MonoBehaviour
             CurrentAction = ActionEnum.none;
             return;
         }
-        // A threat that only negates ends the action after the comm event on entry. The null check
+        // A threat that does nothing, or is spent, ends the action. The null check
         // here comes after the duration check above, which already reads _triggeredThreat.
-        if (_triggeredThreat == null || _triggeredThreat.CanTrigger == CYThreatInfo.TriggerEnum.NegatesThreat || _triggeredThreat.ThreatLevel <= 0f)
+        if (_triggeredThreat == null || _triggeredThreat.CanTrigger == CYThreatInfo.TriggerEnum.DoesNothing || _triggeredThreat.ThreatLevel <= 0f)
         {
             _triggeredThreat = null;
             CurrentAction = ActionEnum.none;
@@ -818,7 +819,7 @@ public partial class ShipAIBase : MonoBehaviour
         }
         if (!WeaponSwivels || !MOVER.LookingAt(point, FiringAngle))
         {
-            MOVER.LookAtPosition(point, CYMover.DirectionEnum.Backward);
+            MOVER.LookAtPosition(point);	// the side LookingAt checks
         }
         // Shots that negate a threat are fired only while the ship is visible; other triggers fire
         // regardless.
@@ -922,13 +923,14 @@ public partial class ShipAIBase : MonoBehaviour
             // frame.
             if (CYTimer.Done(Squad.SplitToSearchTimer))
             {
+                CYSoldierSquad pursuing = Squad;    // the leader may leave with the search squad
                 // PursuitDestination is an object that may hold null, a Vector3, or another type,
                 // so it is type-checked before unboxing.
                 if (!(Squad.PursuitDestination is Vector3) || (Vector3)Squad.PursuitDestination != LastTargetPosition)
                 {
                     Squad.CreateSearchSquad(0);
                 }
-                CYTimer.Set(ref Squad.SplitToSearchTimer, Squad.SplitToSearchInterval);
+                CYTimer.Set(ref pursuing.SplitToSearchTimer, pursuing.SplitToSearchInterval);
                 return;
             }
         }
@@ -941,15 +943,16 @@ public partial class ShipAIBase : MonoBehaviour
         {
             if (LeaderIsMe && Squad.PursuitDestination is Vector3)
             {
+                CYSoldierSquad pursuing = Squad;    // the leader may leave with the search squad
                 // Arriving at the exact last known position without finding the target starts a
                 // search. Clearing the destination makes the leader choose a new pursuit point
                 // next frame.
                 if ((Vector3)Squad.PursuitDestination == LastTargetPosition)
                 {
                     Squad.CreateSearchSquad(0);
-                    CYTimer.Set(ref Squad.LostTargetTimer, Squad.SplitToSearchInterval);
+                    CYTimer.Set(ref pursuing.LostTargetTimer, pursuing.SplitToSearchInterval);
                 }
-                Squad.PursuitDestination = null;
+                pursuing.PursuitDestination = null;
                 return;
             }
         }

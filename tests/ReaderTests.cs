@@ -1,10 +1,17 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 using Xunit;
 
-public class ReaderTests
+public class ReaderTests : IDisposable
 {
+	readonly string _dataPath = Application.dataPath;
+
+	public void Dispose() {
+		Application.dataPath = _dataPath;
+	}
+
 	// Every statement as "file:tok|tok".
 	static List<string> Read(CYReader r) {
 		List<string> l = new List<string>();

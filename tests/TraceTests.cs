@@ -6,6 +6,7 @@ using Xunit;
 public class TraceTests : IDisposable
 {
 	string _dir = Directory.CreateTempSubdirectory("cyF").FullName;
+	readonly string _dataPath = Application.dataPath;
 
 	public TraceTests() {
 		Engine.Reset();
@@ -20,6 +21,8 @@ public class TraceTests : IDisposable
 
 	public void Dispose() {
 		CYTraceManager.Enabled = false;
+		CYTraceManager.StartTime = CYTraceManager.StopTime = 0f;
+		Application.dataPath = _dataPath;
 	}
 
 	static CYTraceOptions Options(string name, string id, int general, float start, float stop) {

@@ -253,6 +253,15 @@ namespace UnityEngine
 			}
 		}
 
+		/// <summary>Sends OnLevelWasLoaded to every live behaviour, as the engine does once a scene is loaded.</summary>
+		public static void LevelLoaded () {
+			foreach (MonoBehaviour b in _behaviours.ToArray ()) {
+				if (Live (b)) {
+					Send (b, "OnLevelWasLoaded");
+				}
+			}
+		}
+
 		/// <summary>Sends OnApplicationQuit to every live behaviour.</summary>
 		public static void Quit () {
 			foreach (MonoBehaviour b in _behaviours.ToArray ()) {
@@ -297,29 +306,37 @@ namespace UnityEngine
 			}
 			GameObject go = obj as GameObject;
 			if (go != null) {
-				foreach (Transform child in go.transform._children.ToArray ()) {
-					DestroyNow (child.gameObject);
-				}
-				foreach (Component c in go._components.ToArray ()) {
-					DestroyComponent (c);
+				// As in the engine, every script of the hierarchy gets OnDestroy while its
+				// siblings can still be reached; then all of it is gone.
+				foreach (MonoBehaviour b in go.GetComponentsInChildren<MonoBehaviour> (true)) {
+					SendDestroy (b);
 				}
 				go.transform.parent = null;
-				go._destroyed = true;
-				Objects.Remove (go);
+				foreach (Transform t in go.GetComponentsInChildren<Transform> (true)) {
+					foreach (Component c in t.gameObject._components.ToArray ()) {
+						DestroyComponent (c);
+					}
+					t.gameObject._destroyed = true;
+					Objects.Remove (t.gameObject);
+				}
 			}
 			else if (obj is Component && !(obj is Transform)) {
 				DestroyComponent ((Component)obj);
 			}
 		}
 
-		static void DestroyComponent (Component c) {
-			MonoBehaviour b = c as MonoBehaviour;
-			if (b != null && b._awoken) {
+		static void SendDestroy (MonoBehaviour b) {
+			if (b._awoken && _behaviours.Remove (b)) {
 				if (b.enabled && b.gameObject.activeInHierarchy) {
 					Send (b, "OnDisable");
 				}
 				Send (b, "OnDestroy");
-				_behaviours.Remove (b);
+			}
+		}
+
+		static void DestroyComponent (Component c) {
+			if (c is MonoBehaviour) {
+				SendDestroy ((MonoBehaviour)c);
 			}
 			c._destroyed = true;
 			if (!(c is Transform)) {
