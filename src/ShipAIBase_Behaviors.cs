@@ -769,7 +769,7 @@ public partial class ShipAIBase : MonoBehaviour
             }
             else
             {
-                SendCommEvent("TriggeringThreat", Target.gameObject, _triggeredThreat.gameObject);
+                SendCommEvent("TriggeringThreat", Target == null ? null : Target.gameObject, _triggeredThreat.gameObject);
             }
             // The trigger timer is set on entry. A TriggerDuration of zero or less means no time
             // limit.
