@@ -184,7 +184,9 @@ public class CYGameInterface : MonoBehaviour, ICYGameInterface
 			int faction;
 			if (!_factionNumbers.TryGetValue(FactionName, out faction))
 			{
-				faction = CYTagsManager.NextFaction;
+				// names keep their numbers from scene to scene, while each scene's tags start
+				// the numbers again
+				do faction = CYTagsManager.NextFaction; while (_factionNumbers.ContainsValue(faction));
 				_factionNumbers.Add(FactionName, faction);
 			}
 			return faction;
