@@ -9,6 +9,7 @@ using Xunit;
 public class DataTests : IDisposable
 {
 	List<string> _errors = new List<string>();
+	readonly string _dir = Directory.CreateTempSubdirectory("cyG5").FullName;
 
 	public DataTests() {
 		Application.dataPath = AppContext.BaseDirectory + "Data";
@@ -19,6 +20,7 @@ public class DataTests : IDisposable
 	public void Dispose() {
 		Application.logMessageReceived -= Log;
 		Application.dataPath = AppContext.BaseDirectory + "Data";
+		Directory.Delete(_dir, true);
 	}
 
 	void Log(string text, string stack, LogType type) {
@@ -102,7 +104,7 @@ public class DataTests : IDisposable
 	[Fact]
 	public void BadLinesAreReportedAndSkippedIncludesAreRead() {
 		CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
-		string dir = Directory.CreateTempSubdirectory("cyG5").FullName;
+		string dir = _dir;
 		Application.dataPath = dir;
 		File.WriteAllText(dir + "/extra.txt", "Profile: inc\n\tPoints: 7\n");
 		Maneuver.Setup(new TextAsset("maneuver: A\n\tinterval: 0.5\n\t\tstrafe: 1\n"

@@ -7,9 +7,11 @@ using Xunit;
 public class ReaderTests : IDisposable
 {
 	readonly string _dataPath = Application.dataPath;
+	readonly string _dir = Directory.CreateTempSubdirectory("cyF").FullName;
 
 	public void Dispose() {
 		Application.dataPath = _dataPath;
+		Directory.Delete(_dir, true);
 	}
 
 	// Every statement as "file:tok|tok".
@@ -22,7 +24,7 @@ public class ReaderTests : IDisposable
 
 	[Fact]
 	public void ReadsStatementsSeparatorsCommentsAndIncludes() {
-		string dir = Directory.CreateTempSubdirectory("cyF").FullName;
+		string dir = _dir;
 		Application.dataPath = dir;
 		File.WriteAllText(dir + "/inc.txt", "/ included\nx = (1, 2)\n");
 		File.WriteAllText(dir + "/main.txt", "/ header\na = 1, 2 b: c / note\ninclude: inc.txt\nd(e,\n f) g\n");
@@ -44,7 +46,7 @@ public class ReaderTests : IDisposable
 		Assert.Equal("p|1", string.Join("|", r.Tokens));
 		// an include that cannot be opened is read inline up to end-include
 		Application.logToConsole = false;
-		Application.dataPath = Directory.CreateTempSubdirectory("cyF").FullName;
+		Application.dataPath = _dir;
 		Assert.Equal(new[] { "missing.txt:q", "datastring:s" },
 			Read(new CYReader("include: missing.txt\nq end-include s", true)));
 		// an include without a name stops the reader

@@ -23,6 +23,7 @@ public class TraceTests : IDisposable
 		CYTraceManager.Enabled = false;
 		CYTraceManager.StartTime = CYTraceManager.StopTime = 0f;
 		Application.dataPath = _dataPath;
+		Directory.Delete(_dir, true);
 	}
 
 	static CYTraceOptions Options(string name, string id, int general, float start, float stop) {
