@@ -971,6 +971,9 @@ public partial class ShipAIBase : MonoBehaviour
 		{
 			Destination = OriginalPosition;
 		}
+		// a path's end passed, not reached, counts as arrival: path again from here
+		if (MOVER.TargetReached && MyTransform.Distance(Destination) > 6)
+			MOVER.Reset();
 
 		// move as soldier, in formation
 		MoveAsSquad(Destination, Squad.Leash == null ? PatrolSpeed : SearchSpeed, false,

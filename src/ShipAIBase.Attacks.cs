@@ -70,19 +70,27 @@ public partial class ShipAIBase : MonoBehaviour
 	}
 
 
-	// Heavy ship: closes to attack range, holds between retreat and attack range facing the
-	// target, and backs off at reverse speed when too close. Sentinels hold their ground instead.
-	void HammerheadAttack(bool reverse = true)
+	// The first frame of an attack tactic sets its brakes, vertical avoidance and frame skipping;
+	// true when the ship disengages instead.
+	bool StartAttack(float minBrakes, float maxBrakes)
 	{
 		if (_previousAction != ActionEnum.attack)
 		{
-			SetBrakeSpeed(0.25f,0.5f);
+			SetBrakeSpeed(minBrakes,maxBrakes);
 			CYTimer.Reset(ref _brakeTimer);
 			MOVER.VerticalAvoidance = VerticalAvoidance;
 			if (!Squad.Background)
 				SkipFrames = false;
 		}
-		if (!Squad.Background && CheckDisengage())
+		return !Squad.Background && CheckDisengage();
+	}
+
+
+	// Heavy ship: closes to attack range, holds between retreat and attack range facing the
+	// target, and backs off at reverse speed when too close. Sentinels hold their ground instead.
+	void HammerheadAttack(bool reverse = true)
+	{
+		if (StartAttack(0.25f,0.5f))
 			return;
 		if (!HaveTargetRecord)
 			Squad.UpdateTacticalPositions(Target.position,Rank);
@@ -165,15 +173,7 @@ public partial class ShipAIBase : MonoBehaviour
 	// on, and fires missiles beyond missile range.
 	void SniperAttack()
 	{
-		if (_previousAction != ActionEnum.attack)
-		{
-			_brakeSpeed = 0.5f;
-			CYTimer.Reset(ref _brakeTimer);
-			MOVER.VerticalAvoidance = VerticalAvoidance;
-			if (!Squad.Background)
-				SkipFrames = false;
-		}
-		if (!Squad.Background && CheckDisengage())
+		if (StartAttack(0.5f,0.5f))
 			return;
 		if (!_doStandoff && !HaveTargetRecord && Squad.TotalCount > 1)
 			Squad.UpdateTacticalPositions(Target.position,Rank);
@@ -243,15 +243,7 @@ public partial class ShipAIBase : MonoBehaviour
 	// retreat out to the turn point) and the squad moves each ship on to the next phase.
 	void BarracudaAttack()
 	{
-		if (_previousAction != ActionEnum.attack)
-		{
-			SetBrakeSpeed(0.25f,0.5f);
-			CYTimer.Reset(ref _brakeTimer);
-			MOVER.VerticalAvoidance = VerticalAvoidance;
-			if (!Squad.Background)
-				SkipFrames = false;
-		}
-		if (!Squad.Background && CheckDisengage())
+		if (StartAttack(0.25f,0.5f))
 			return;
 		// A new barracuda tactic, or a ship outside the pass, sets up a new pass for its rank.
 		if (_startBarracuda || (_attackPhase != AttackEnum.approach && _attackPhase != AttackEnum.attack && _attackPhase != AttackEnum.retreat))
@@ -322,15 +314,7 @@ public partial class ShipAIBase : MonoBehaviour
 	// turns back once a retreat range past combat range.
 	void BarracudaLocalAttack()
 	{
-		if (_previousAction != ActionEnum.attack)
-		{
-			SetBrakeSpeed(0.25f,0.5f);
-			CYTimer.Reset(ref _brakeTimer);
-			MOVER.VerticalAvoidance = VerticalAvoidance;
-			if (!Squad.Background)
-				SkipFrames = false;
-		}
-		if (!Squad.Background && CheckDisengage())
+		if (StartAttack(0.25f,0.5f))
 			return;
 
 		bool shoot = true;

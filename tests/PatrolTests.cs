@@ -185,4 +185,20 @@ public class PatrolTests : IDisposable
 		Assert.InRange(_ships[2].transform.position.z, 110f, 120f);
 		Assert.Equal(0, Engine.Exceptions);
 	}
+
+	// Passing its path's end counts as the mover's arrival; the ship must still get to its post.
+	[Fact]
+	public void ReturnToPostOvershotPathsAgain() {
+		Scene.Create();
+		Squad(null, new Vector3(100, 0, 100));
+		Engine.Run(5f, Scene.Frame);
+		Vector3 post = _ships[1].OriginalPosition;
+		_ships[1].transform.position = post + new Vector3(0, 0, 30);
+		Engine.Run(2f, Scene.Frame);
+		_ships[1].transform.position = post - new Vector3(0, 0, 15);	// knocked past the post
+		for (int f = 0; f < 1000 && _ships[1].CurrentAction != ShipAIBase.ActionEnum.post; f++)
+			Engine.Step(Scene.Frame);
+		Assert.Equal(ShipAIBase.ActionEnum.post, _ships[1].CurrentAction);
+		Assert.Equal(0, Engine.Exceptions);
+	}
 }
