@@ -46,6 +46,11 @@ public class CYSceneSetup : MonoBehaviour
 		CYTagsManager.MovingThreatsMask = LayerMask.GetMask("MovingThreats");
 	}
 
+	// CYTraceManager's own quit handler is static, so the engine does not call it.
+	void OnApplicationQuit() {
+		CYTraceManager.OnApplicationQuit();
+	}
+
 	// An empty text would leave CYReader reading for ever, so it is reported instead.
 	TextAsset LoadData(string file) {
 		string path = Application.dataPath + "/" + file;
