@@ -158,9 +158,13 @@ namespace UnityEngine
 			if (_activeSelf == value) {
 				return;
 			}
-			bool was = activeInHierarchy;
+			MonoBehaviour[] scripts = GetComponentsInChildren<MonoBehaviour> (true);
+			bool[] wasActive = new bool[scripts.Length];
+			for (int i = 0; i < scripts.Length; i++) {
+				wasActive[i] = scripts[i].gameObject.activeInHierarchy;
+			}
 			_activeSelf = value;
-			Engine.ActiveChanged (this, was);
+			Engine.ActiveChanged (scripts, wasActive);
 		}
 
 		public bool CompareTag (string tag) { return this.tag == tag; }

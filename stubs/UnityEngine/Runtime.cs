@@ -174,21 +174,18 @@ namespace UnityEngine
 			}
 		}
 
-		internal static void ActiveChanged (GameObject go, bool wasActive) {
-			if (go.activeInHierarchy == wasActive) {
-				return;
-			}
-			foreach (MonoBehaviour b in go.GetComponentsInChildren<MonoBehaviour> (true)) {
-				if (!b.gameObject.activeInHierarchy && b.gameObject != go && !wasActive) {
+		/// <summary>Wakes the scripts that became active and disables those that became inactive.</summary>
+		internal static void ActiveChanged (MonoBehaviour[] scripts, bool[] wasActive) {
+			for (int i = 0; i < scripts.Length; i++) {
+				MonoBehaviour b = scripts[i];
+				if (b.gameObject.activeInHierarchy == wasActive[i]) {
 					continue;
 				}
-				if (wasActive) {
-					if (b.enabled) {
-						Send (b, "OnDisable");
-					}
-				}
-				else {
+				if (!wasActive[i]) {
 					Wake (b);
+				}
+				else if (b.enabled) {
+					Send (b, "OnDisable");
 				}
 			}
 		}
