@@ -18,6 +18,7 @@ static class Program
 			Scene.Ship (squad, "Hammerhead1", 1, new Vector3 (90, 0, 90), ShipAIBase.ShipTypeEnum.hammerhead)
 		};
 		CYGameInterface player = Scene.Player (new Vector3 (600, 0, 600));
+		CYGameInterface.Viewer = player.transform;	// the camera follows the player
 		Vector3 playerGoal = new Vector3 (330, 0, 220);
 
 		for (int frame = 1; frame * Scene.Frame <= seconds + 0.001f; frame++) {
@@ -42,8 +43,8 @@ static class Program
 				Console.WriteLine ("  destroyed");
 				continue;
 			}
-			Console.WriteLine (string.Format ("  {0,-12} {1,-14} target {2,-10} at {3} health {4:P0}", s.name, s.CurrentAction,
-				s.Squad == null ? "-" : s.Squad.TargetStatus.ToString (), s.transform.position, s.CY.HealthPercentage));
+			Console.WriteLine (string.Format ("  {0,-12} {1,-14} target {2,-10} at {3} health {4:P0}{5}", s.name, s.CurrentAction,
+				s.Squad == null ? "-" : s.Squad.TargetStatus.ToString (), s.transform.position, s.CY.HealthPercentage, s.SimpleAI ? " simple AI" : ""));
 		}
 	}
 }

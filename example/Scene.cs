@@ -13,6 +13,7 @@ public static class Scene
 	public static void Create (bool tracing = false) {
 		Engine.Reset ();
 		CYSoldierSquad.LevelOver ();
+		CYGameInterface.Viewer = null;	// no camera yet: every ship is in sight
 		CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
 		string[] layers = { "Player", "Enemies", "Asteroids", "Obstacles", "Threats", "MovingThreats" };
 		for (int i = 0; i < layers.Length; i++) {

@@ -72,6 +72,7 @@ public class CYGameInterface : MonoBehaviour, ICYGameInterface
 	bool _stepped;
 	Vector3 _lastPosition;
 	bool _simpleAI;
+	bool _visible = true;						// as last told to the ship's AI
 	bool _kinematic;
 	float _boostLeft;
 
@@ -105,6 +106,13 @@ public class CYGameInterface : MonoBehaviour, ICYGameInterface
 	{
 		if (Time.time - _lastHitTime >= ShieldRechargeDelay)
 			_shields = Mathf.Min(_shields + ShieldRecharge * Time.deltaTime, MaxShields);
+		// a ship out of sight asks its AI for simple AI, and for full AI again once it is seen
+		ShipAIBase ai = GetComponent<ShipAIBase>();
+		if (IsVisible != _visible && ai != null && ai.Squad != null)
+		{
+			_visible = !_visible;
+			ai.RequestSimpleAI(!_visible);
+		}
 	}
 
 	void LateUpdate()
@@ -471,7 +479,11 @@ public class CYGameInterface : MonoBehaviour, ICYGameInterface
 		CYGameInterface ship = entity as CYGameInterface;
 		if (ship == null && t != null)
 			ship = GetRootTransform(t).GetComponent<CYGameInterface>();
-		return ship != null ? ship.MyVelocity : Vector3.zero;
+		if (ship != null)
+			return ship.MyVelocity;
+		// other moving bodies: the engine's velocity of their Rigidbody
+		Rigidbody body = t != null ? GetRootTransform(t).GetComponent<Rigidbody>() : null;
+		return body != null ? body.velocity : Vector3.zero;
 	}
 
 	public Vector3 GetPosition(GameObject obj, object entity)

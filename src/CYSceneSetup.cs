@@ -46,9 +46,12 @@ public class CYSceneSetup : MonoBehaviour
 		CYTagsManager.MovingThreatsMask = LayerMask.GetMask("MovingThreats");
 	}
 
-	// CYTraceManager's own quit handler is static, so the engine does not call it.
+	// CYTraceManager's own quit handler is static, so the engine does not call it; it closes the
+	// files that Setup opened.
 	void OnApplicationQuit() {
-		CYTraceManager.OnApplicationQuit();
+		if (Tracing) {
+			CYTraceManager.OnApplicationQuit();
+		}
 	}
 
 	// An empty text would leave CYReader reading for ever, so it is reported instead.

@@ -759,6 +759,7 @@ public partial class ShipAIBase : MonoBehaviour
     // The squad is replaced before the exceptions are updated, so both calls below act on the new
     // squad's ships.
     Squad = squad;
+    MOVER.Threats = Threats;    // the squad's moving threats, for the mover's avoidance
 
 
     if (!Squad.Background)

@@ -76,6 +76,11 @@ public class DataTests : IDisposable
 		Assert.Equal(new[] { 0f, 1f, 0.5f }, away.Thrust);
 		Assert.Empty(_errors);
 		Assert.Equal(0, Engine.Exceptions);
+
+		// with tracing off, a quit leaves no trace file
+		File.Delete("AfterQuit");
+		Engine.Quit();
+		Assert.False(File.Exists("AfterQuit"));
 	}
 
 	[Fact]

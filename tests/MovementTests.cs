@@ -100,7 +100,11 @@ public class MovementTests
 		ShipAIBase ship = Ship(squad, V(100, 90));
 		CYGameInterface cy = ship.GetComponent<CYGameInterface>();
 		Run(3f);
-		squad.SetSimpleAIManual(true);
+		// the viewer far away: the ship's controller asks for simple AI
+		GameObject viewer = new GameObject("Camera");
+		viewer.transform.position = V(100, 800);
+		CYGameInterface.Viewer = viewer.transform;
+		Engine.Step(Dt);
 		Assert.True(ship.SimpleAI);
 		Vector3 last = ship.transform.position;
 		int steps = 0;
@@ -119,7 +123,8 @@ public class MovementTests
 		// back to full AI just after a step, when the speed measured from the jump is far above its own
 		while (ship.transform.position == last)
 			Engine.Step(Dt);
-		squad.SetSimpleAIManual(false);
+		viewer.transform.position = ship.transform.position;
+		Engine.Step(Dt);
 		Assert.False(ship.SimpleAI);
 		last = ship.transform.position;
 		int moved = 0;
@@ -286,6 +291,16 @@ public class MovementTests
 		});
 		Assert.True(after > 7f, "avoided " + avoiding + ", then " + after + " from the mine");
 		Assert.Equal(ShipAIBase.ActionEnum.attack, ship.CurrentAction);
+
+		// a mine drifting across a patrol route is seen with its velocity and passed clear
+		NewScene();
+		ship = Ship(Scene.Squad("S", V(100, 100), Scene.Route(false, V(100, 100), V(100, 300))[0]), V(100, 90));
+		Run(4f);
+		mine = Mine(V(170, 160), 3f, 5f);
+		mine.GetComponent<Rigidbody>().velocity = new Vector3(-8f, 0f, 0f);
+		float clear = float.MaxValue;
+		Run(15f, () => clear = Mathf.Min(clear, Dist(ship, mine.transform.position) - 3f - ship.GetComponent<CYMoverInfo>().RadiusMax));
+		Assert.True(clear > 0f, "the hull came " + clear + " into the mine");
 
 		// a threat across the route that must be waited for; the waiting ship is no case for the fail-safe
 		CYShipData.UseFailSafe = true;

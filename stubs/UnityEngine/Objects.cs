@@ -276,8 +276,10 @@ namespace UnityEngine
 		internal bool _awoken, _started;
 	}
 
+	/// <summary>A body the physics step moves by its velocity.</summary>
 	public class Rigidbody : Component
 	{
+		public Vector3 velocity;
 	}
 
 	public class TextAsset : Object

@@ -234,6 +234,15 @@ namespace UnityEngine
 						Send (b, message);
 					}
 				}
+				if (message == "FixedUpdate") {
+					// the physics step, after the scripts' FixedUpdate
+					foreach (GameObject go in Objects.ToArray ()) {
+						Rigidbody body = go.GetComponent<Rigidbody> ();
+						if (body != null && go.activeInHierarchy) {
+							go.transform.position += body.velocity * dt;
+						}
+					}
+				}
 			}
 			_inFrame = false;
 			while (_toDestroy.Count > 0) {
