@@ -883,6 +883,7 @@ public class CYSoldierSquad : MonoBehaviour, CYPoolableType {
 		if (PatrolWayPoint == null) {
 			_heading = _forward;
 			foreach (ShipAIBase s in _ships) {
+				s._patrolWayPoint = null;
 				s.Destination = s.OriginalPosition;
 			}
 		} else {
@@ -1033,6 +1034,10 @@ public class CYSoldierSquad : MonoBehaviour, CYPoolableType {
 					CYTimer.Set (ref LostTargetTimer, CYLeash.OutOfRange (Leash, LastTargetPosition) ? LostTargetInterval + 5f : LostTargetInterval);
 					CYTimer.Set (ref SplitToSearchTimer, SplitToSearchInterval);
 				}
+			}
+		} else if (TargetStatus == ShipAIBase.TargetStatusEnum.known) {
+			if (CYTimer.Done (LostTargetTimer)) {
+				DownGradeTargetStatus();
 			}
 		} else if (TargetStatus == ShipAIBase.TargetStatusEnum.seen) {
 			if (CYTimer.Done (LostTargetTimer)) {

@@ -380,6 +380,7 @@ public partial class ShipAIBase : MonoBehaviour
             MOVER.RotateSpeed = 1f;
             SetBrakeSpeed(0.25f, 0.5f);
             InitRecruitTimer();
+            Destination = Vector3.zero;	// the post or way point the last action left
         }
         CheckForPlayer();
         if (CYShipData.SpreadAlertOffscreen || !_simpleAIRequested)

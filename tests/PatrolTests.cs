@@ -124,6 +124,7 @@ public class PatrolTests : IDisposable
 		Assert.Equal(new[] { "PatrolWaitForStragglers" }, _comms.Distinct());
 		Assert.InRange(stragglerAtLeave, 0f, 25f);	// the squad left the check-in point once all were in
 		Assert.InRange(longest, 3f, 7f);	// the pause
+		RalliesAt(new Vector3(150, 0, 500));
 		Assert.Equal(0, Engine.Exceptions);
 	}
 
@@ -183,7 +184,28 @@ public class PatrolTests : IDisposable
 		Assert.Equal(ShipAIBase.ActionEnum.post, _ships[2].CurrentAction);
 		Assert.InRange(Vector3.Distance(_ships[2].OriginalPosition, _ships[2].transform.position), 0f, 3f);
 		Assert.InRange(_ships[2].transform.position.z, 110f, 120f);
+
+		// a ship lent to a patrolling squad goes back to its post when that squad is done
+		CYSoldierSquad other = Scene.Squad("P", Vector3.zero, Scene.Route(true, Vector3.zero, new Vector3(0, 0, 50))[0]);
+		Engine.Step(Scene.Frame);
+		other.TransferMember(_ships[0], _squad);
+		other.InitPatrol();
+		other.Reset();
+		Engine.Run(1f, Scene.Frame);
+		Assert.Equal(ShipAIBase.ActionEnum.post, _ships[0].CurrentAction);
+		RalliesAt(new Vector3(100, 0, 400));
 		Assert.Equal(0, Engine.Exceptions);
+	}
+
+	// A script tells the squad of a target far away: the squad flies to it and rallies there.
+	void RalliesAt(Vector3 at) {
+		GameObject player = Scene.Player(at).gameObject;
+		_squad.SetTarget(player, TargetInfo.TargetEnum.player, ShipAIBase.TargetStatusEnum.intel);
+		player.transform.position = at + new Vector3(1000, 0, 0);
+		for (int f = 0; f < 3000 && _ships.Any(s => Vector3.Distance(s.transform.position, at) > 30); f++)
+			Engine.Step(Scene.Frame);
+		Assert.All(_ships, s => Assert.InRange(Vector3.Distance(s.transform.position, at), 0f, 30f));
+		Assert.All(_ships, s => Assert.Equal(ShipAIBase.ActionEnum.rally, s.CurrentAction));
 	}
 
 	// Passing its path's end counts as the mover's arrival; the ship must still get to its post.

@@ -128,6 +128,7 @@ public class SensingTests
 		squad.Leash = new GameObject("Leash").AddComponent<CYLeash>();
 		squad.Leash.transform.position = new Vector3(50, 0, -50);
 		squad.Leash.Range = 150f;
+		squad.SearchTimeLimit = 20f;
 		CYGameInterface player = Scene.Player(new Vector3(50, 0, 5));
 		Assert.True(RunUntil(() => squad.TargetStatus == Status.clear, 4f));
 		Assert.Equal(player.transform, squad.Target);
@@ -138,13 +139,15 @@ public class SensingTests
 		Assert.True(RunUntil(() => squad.TargetStatus == Status.inrange, 1f));
 		Assert.True(RunUntil(() => squad.TargetStatus == Status.known, 4f));
 		Assert.All(ships, s => Assert.DoesNotContain(s, EncounterRoster.Ships));
-		ships[0].DownGradeTargetStatus();
-		Assert.Equal(Status.unsure, squad.TargetStatus);
-		// the unsure timer runs out: the target is lost and searched for
+		// the ships watch till the lost-target timer runs out, then till the unsure one does: the
+		// target is lost and searched for, then given up
+		Assert.False(RunUntil(() => System.Array.Exists(ships, s => s.CurrentAction != Action.watch), 14.5f));	// 5 s more: off the leash
+		Assert.True(RunUntil(() => squad.TargetStatus == Status.unsure, 1f));
 		Assert.False(RunUntil(() => squad.TargetStatus != Status.unsure, 7.5f));
 		Assert.True(RunUntil(() => squad.TargetStatus == Status.lost, 1f));
 		Engine.Run(1f, Scene.Frame);
 		Assert.Contains(ships, s => s.CurrentAction == Action.search);
+		Assert.True(RunUntil(() => System.Array.TrueForAll(ships, s => s.CurrentAction == Action.patrol), 90f));
 		Assert.Equal(0, Engine.Exceptions);
 	}
 
