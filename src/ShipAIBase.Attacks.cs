@@ -175,7 +175,9 @@ public partial class ShipAIBase : MonoBehaviour
 	{
 		if (StartAttack(0.5f,0.5f))
 			return;
-		if (!_doStandoff && !HaveTargetRecord && Squad.TotalCount > 1)
+		// As in watch, slots are picked again only on entry or while the target moves, so a ship
+		// on its way round a still target keeps its slot.
+		if (!_doStandoff && !HaveTargetRecord && Squad.TotalCount > 1 && (Squad.TargetMoving || _previousAction != ActionEnum.attack))
 			Squad.UpdateTacticalPositions(Target.position,Rank);
 
 		bool shoot = true;		// false when this frame's move replaces shooting
@@ -203,7 +205,25 @@ public partial class ShipAIBase : MonoBehaviour
 			{
 				if (!_doStandoff && !HaveTargetRecord && _radialPosition != Vector3.zero && Vector3.Angle(MyPosition - Target.position,_radialPosition - Target.position) > 20)
 					_outOfPosition = true;
-				if (_outOfPosition && _radialPosition != Vector3.zero)
+				// As the stingray: a slot on the far side is reached by way of the bridging point,
+				// which is dropped once it lies more than 90 degrees around the target.
+				if (_bridgingPosition != Vector3.zero && Vector3.Angle(MyPosition - Target.position,_bridgingPosition - Target.position) > 90)
+					_bridgingPosition = Vector3.zero;
+				if (!_doStandoff && !HaveTargetRecord && _bridgingPosition != Vector3.zero)
+				{
+					_attackPhase = AttackEnum.radial;
+					MOVER.MoveTo(_bridgingPosition,CombatSpeed,_brakeSpeed);
+					if (MOVER.TargetReached)
+					{
+						_bridgingPosition = Vector3.zero;
+						MOVER.Reset();
+						MOVER.LookAtPosition(_radialPosition == Vector3.zero ? Target.position : _radialPosition);
+					}
+					else
+						MOVER.TryBoost(BoostSpaceShort,true);
+					shoot = false;
+				}
+				else if (_outOfPosition && _radialPosition != Vector3.zero)
 				{
 					_attackPhase = AttackEnum.radial;
 					MOVER.MoveTo(_radialPosition,CombatSpeed,_brakeSpeed);

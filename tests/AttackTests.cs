@@ -68,9 +68,19 @@ public class AttackTests
 		ShipAIBase hammerhead = Scene.Ship(squad, "Hammerhead", 0, Post + new Vector3(0, -0.5f, 0), Type.hammerhead);
 		ShipAIBase sniper = Scene.Ship(squad, "Sniper", 1, Post + new Vector3(-10, 0, 0), Type.sniper);
 		ShipAIBase sentinel = Scene.Ship(squad, "Sentinel", 2, Post + new Vector3(10, 0, 0), Type.sentinel);
-		CYGameInterface player = NewPlayer(Ahead);
-		Run(30f);
-		foreach (ShipAIBase s in new[] { hammerhead, sniper, sentinel }) {
+		// a second sniper, whose slot lies beyond the player: it goes round by its bridging point,
+		// never inside its retreat range
+		ShipAIBase sniper2 = Scene.Ship(squad, "Sniper2", 1, Post + new Vector3(-30, 0, -20), Type.sniper);
+		CYGameInterface player = NewPlayer(Ahead, 2000f);
+		float closest = float.MaxValue;
+		bool bridged = false;
+		Run(30f, () => {
+			bridged |= sniper2.BridgingPosition != Vector3.zero;
+			if (sniper2.CurrentAction == ShipAIBase.ActionEnum.attack)
+				closest = Mathf.Min(closest, Dist(sniper2, player));
+		});
+		Assert.True(bridged && closest >= sniper2.RetreatRange, "closest " + closest);
+		foreach (ShipAIBase s in new[] { hammerhead, sniper, sniper2, sentinel }) {
 			Assert.Equal(ShipAIBase.ActionEnum.attack, s.CurrentAction);
 			Assert.Equal(Phase.hold, s.AttackPhase);
 		}
