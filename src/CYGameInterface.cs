@@ -107,8 +107,10 @@ public class CYGameInterface : MonoBehaviour, ICYGameInterface
 		if (Time.time - _lastHitTime >= ShieldRechargeDelay)
 			_shields = Mathf.Min(_shields + ShieldRecharge * Time.deltaTime, MaxShields);
 		// a ship out of sight asks its AI for simple AI, and for full AI again once it is seen
+		if (IsVisible == _visible)
+			return;
 		ShipAIBase ai = GetComponent<ShipAIBase>();
-		if (IsVisible != _visible && ai != null && ai.Squad != null)
+		if (ai != null && ai.Squad != null)
 		{
 			_visible = !_visible;
 			ai.RequestSimpleAI(!_visible);
