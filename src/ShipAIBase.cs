@@ -663,7 +663,7 @@ public partial class ShipAIBase : MonoBehaviour
 		if (entity != null)
 		{
 			//	Add this squads target entities - The new UpdateTargetInfo will handle multiple targets for us
-			Squad.TargetRecord.Entities = CY.GetEntityList(Target);
+			Squad.TargetRecord.Entities = CY.GetEntityList(obj.transform);
 			// A target with no entity list keeps the plain single-target record.
 			if (Squad.TargetRecord.Entities == null)
 				return;

@@ -293,6 +293,35 @@ public class TacticsTests
 		Assert.Equal(0, Engine.Exceptions);
 	}
 
+	// A grabber of a group (a controller with one on its child) makes the group the squad's target,
+	// also when the ship holds its own record of another group's ship.
+	[Fact]
+	public void GrabbedByAGroupTargetsThatGroup() {
+		New();
+		ShipAIBase s = Squad("A", new Vector3(100, 0, 100), T.stingray)[0];
+		Transform[] a = Group(new Vector3(100, 0, 130)), b = Group(new Vector3(80, 0, 100));
+		s.Grab(a[1].gameObject);
+		Engine.Run(0.5f, Scene.Frame);
+		Assert.True(s.HaveTargetRecord);	// the nearest of two squad targets
+		s.Grab(b[1].gameObject);
+		Assert.Equal(b, s.Squad.TargetRecord.Targets);
+		Assert.Equal(0, Engine.Exceptions);
+	}
+
+	static Transform[] Group(Vector3 at) {
+		Transform[] g = new Transform[2];
+		for (int i = 0; i < 2; i++) {
+			GameObject go = new GameObject("Group" + i);
+			go.transform.position = at + new Vector3(5 * i, 0, 0);
+			go.transform.parent = i > 0 ? g[0] : null;
+			go.AddComponent<SphereCollider>().radius = 2f;
+			go.AddComponent<CYGameInterface>().FactionName = "rebel";
+			CYTagsManager.SetTags(go, new[] { "validTarget" });
+			g[i] = go.transform;
+		}
+		return g;
+	}
+
 	// A grabber off the nose is fired at only when tagged shootWhenGrabbed; the ship pulls forward.
 	[Fact]
 	public void GrabbedShipShootsAGrabberOffItsNoseOnlyWhenTagged() {
