@@ -2022,6 +2022,7 @@ public class CYSoldierSquad : MonoBehaviour, CYPoolableType {
 		foreach (ShipAIBase c in _ships) {
 			if (c != null && c != s) {
 				c.RemoveException (s);
+				s.RemoveException (c);
 			}
 		}
 		if (s.SimpleAIRequested) {

@@ -127,6 +127,26 @@ public class AttackTests
 		Assert.Equal(0, Engine.Exceptions);
 	}
 
+	// A patrolling ship split off to attack no longer lets its old squad mates pass through it.
+	[Fact]
+	public void ShipSplitOffToAttackAvoidsItsFormerMates() {
+		Scene.Create();
+		Random.InitState(1);
+		CYSoldierSquad squad = Scene.Squad("Squad", Post, Scene.Route(false, Post, Post + new Vector3(0, 0, 300))[0]);
+		ShipAIBase ship = Scene.Ship(squad, "Ship", 0, Post, Type.stingray);
+		ShipAIBase mate = Scene.Ship(squad, "Mate", 0, Post + new Vector3(10, 0, 0), Type.stingray);
+		CYGameInterface player = NewPlayer(Post + new Vector3(0, 0, 200));
+		Run(1f);
+		ship.SetTarget(player.gameObject);
+		// the old squad stops, its mate in the ship's way to the player
+		squad.enabled = false;
+		mate.transform.position = ship.transform.position + (player.transform.position - ship.transform.position).normalized * 20f;
+		float closest = float.MaxValue;
+		Run(4f, () => closest = Mathf.Min(closest, Dist(ship, mate)));
+		Assert.True(closest > 3f, "closest " + closest);	// radii 2 and 2
+		Assert.Equal(0, Engine.Exceptions);
+	}
+
 	[Fact]
 	public void ShipSwitchesTacticWhenItsConditionHoldsAndKeepsItWhenNoneDoes() {
 		CYSoldierSquad squad = NewScene();
