@@ -826,7 +826,7 @@ public partial class ShipAIBase : MonoBehaviour
 			float d_closest = float.MaxValue;
 			for (int i = 0; i < Squad.NumberOfTargets; i++)
 			{
-				if (CY.TargetHealthPercentage(Squad.TargetRecord.Targets[i],Squad.TargetRecord.Entities[i]) <= 0.0f)
+				if (CY.TargetHealthPercentage(Squad.TargetRecord.Targets[i],i < Squad.NumberOfEntities ? Squad.TargetRecord.Entities[i] : null) <= 0.0f)
 				{
 					// target is dead, do not consider it
 					continue;
