@@ -819,8 +819,6 @@ public partial class ShipAIBase : MonoBehaviour
         Squad.UpdateTacticalPositions(Target.position, Rank);
       }
     }
-    // This value is read before the reset below runs, so a retreat cleared in this frame still
-    // counts as retreating for the band check further down.
     bool stillRetreating = _attackPhase == AttackEnum.retreat || _attackPhase == AttackEnum.retreatBoost;
     // A retreat ends once the target is past CombatRange or is no longer at least chasing. Without
     // this reset the wider "stillRetreating" band below would keep the ship backing away
@@ -830,6 +828,7 @@ public partial class ShipAIBase : MonoBehaviour
       if (Distance > CombatRange || _targetStatus < TargetStatusEnum.chasing)
       {
         _attackPhase = AttackEnum.none; // no longer in retreat mode
+        stillRetreating = false;
       }
     }
 

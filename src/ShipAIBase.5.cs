@@ -390,8 +390,8 @@ public partial class ShipAIBase : MonoBehaviour
       // to the other.
       if (Squad.OnlyShipsThatReport)
       {
-        S.AlertCommEvent("Recruit", S);
-        Squad.AlertCommReply("AcknowledgeRecruit", Squad);
+        S.AlertCommEvent("Recruit", Squad);
+        Squad.AlertCommReply("AcknowledgeRecruit", S);
         S.AbsorbSquad(Squad);
       }
       else

@@ -403,12 +403,12 @@ public partial class ShipAIBase : MonoBehaviour
 	{
 		// Close targets widen the firing cone: at least 30 degrees under 10 units and 20 under 15;
 		// otherwise the configured angle is used.
-		if (Distance < 10.0f && _realFiringAngle < 30.0f)
+		if (Distance < 10.0f && FiringAngle < 30.0f)
 		{
 			_realFiringAngle = 30.0f;
 			return;
 		}
-		if (Distance < 15.0f && _realFiringAngle < 20.0f)
+		if (Distance < 15.0f && FiringAngle < 20.0f)
 		{
 			_realFiringAngle = 20.0f;
 			return;
