@@ -546,8 +546,9 @@ public class Maneuver
             // so the settings made by one step carry over into later steps within a single run.
             _ship.CY.Reset();
             _ship.CY.SetPivotShift(0);
-            // With no wait, the timer is left at or below 0 on step 0, which makes the maneuver
-            // Ready again at once.
+            // With no wait, the timer is set to 0 on step 0, which makes the maneuver Ready again
+            // at once.
+            _timer = 0;
             if (WaitInterval > 0f)
             {
                 // A wait is stored as a negative timer offset by -1. For example, a wait of 1.5
@@ -610,7 +611,7 @@ public class Maneuver
                 // roll. With dirindexed set, a missing or out-of-range index leaves the vector at
                 // zero. Otherwise, a single direction serves every step, and several directions
                 // are matched to steps by step number.
-                if (StrafeDir && _direction.Length > 0)
+                if (StrafeDir && _direction != null)
                 {
                     /* strafe either right or left towards the directional
                        object */
@@ -643,7 +644,7 @@ public class Maneuver
                 SetStrafe(s);
             }
 
-            if (Rotate != null && Rotate[_currentStep] != 0 && _direction.Length > 0) {
+            if (Rotate != null && Rotate[_currentStep] != 0 && _direction != null) {
                 Vector3 d = Vector3.zero;
                 if (DirIndexed > 0)
                 {
@@ -697,7 +698,7 @@ public class Maneuver
                 if (Roll[_currentStep] != 0)
                 {
                     float n = Roll[_currentStep];
-                    if (StrafeDir && _direction.Length > 0)
+                    if (StrafeDir && _direction != null)
                     {
                         Vector3 d = Vector3.zero;
                         if (DirIndexed > 0)
@@ -743,10 +744,10 @@ public class Maneuver
                 }
                 else
                 {
-                    // The stored suppression level is the negative value itself, while
-                    // int.MinValue maps to -1.
+                    // The stored suppression level is the suppressed ability's index, while
+                    // int.MinValue maps to 0.
                     _suppress = Ability[_currentStep] == int.MinValue
-                        ? -1 : Ability[_currentStep];
+                        ? 0 : -Ability[_currentStep];
                     _ship.CY.DeactivateAbility(_suppress);
                 }
             }

@@ -376,4 +376,31 @@ public class MovementTests
 		Assert.False(m.TryBoost(30f));		// none so near the point
 		Assert.Equal(0, Engine.Exceptions);
 	}
+
+	// a maneuver from the data run on a ship's controller, started with no direction
+	[Fact]
+	public void ManeuverSuppressesItsAbilitiesAndEndsReady() {
+		NewScene();
+		ShipAIBase ship = Movers(V(100, 100))[0].GetComponent<ShipAIBase>();
+		CYGameInterface cy = ship.GetComponent<CYGameInterface>();
+		Maneuver.Setup(new TextAsset("maneuver: T\n\ttiming: frames\n\tinterval: 2\n\t\trotate: 1\n\t\tability: 2, off\n"
+			+ "\tinterval: 0\n\t\tthrust: 1\n\t\tability: 0, off\n"));
+		Maneuver m = Maneuver.Copy("T");
+		m.Ship = ship;
+		m.Start();
+		cy.ActivateAbility(0);
+		cy.ActivateAbility(2);
+		m.Run();
+		Assert.Equal(2, m.Suppress);
+		Assert.True(cy.AbilityActive(0) && !cy.AbilityActive(2));
+		for (int f = 0; f < 2; f++) {
+			m.UpdateTimer();
+			m.Run();
+		}
+		Assert.Equal(0, m.Suppress);
+		Assert.False(cy.AbilityActive(0));
+		// the last step, of no interval, ends the sequence; with no recover it is ready at once
+		m.UpdateTimer();
+		Assert.True(m.Ready && !m.Running);
+	}
 }
