@@ -349,12 +349,12 @@ public class CYMover : MonoBehaviour
 		_moveDirection=dir;
 		
 		// A move is restarted only on a new type or target, on a target drift past the threshold,
-		// or when the ship has arrived but the target is no longer at its position. Otherwise only
+		// or when the ship has arrived but the target has left its arrival range. Otherwise only
 		// the stored position is refreshed and the current path is kept.
 		if(_moveType!=MoveTypeEnum.To
 			|| target!=_target
 			|| target.Distance(_targetPosition)>recalcDelta
-			|| _targetReached && MyTransform.Distance(target)>0f)
+			|| _targetReached && MyTransform.Distance(target)>_arrivalRange)
 		{
 			Reset();
 			_moveType=MoveTypeEnum.To;
@@ -616,7 +616,7 @@ public class CYMover : MonoBehaviour
 					return false;
 			}
 			
-			return LOS.CheckSpace(CurrentGoal,vec.normalized,vec.magnitude,0f)>=vec.magnitude;
+			return LOS.CheckSpace(MyTransform.position,vec.normalized,vec.magnitude,0f)>=vec.magnitude;
 		}
 		return false;
 	}
@@ -1110,9 +1110,9 @@ public class CYMover : MonoBehaviour
 			case DirectionEnum.Right:
 				// Side checks also require the point to be on that side in local X, since the
 				// angle alone is symmetric.
-				return 90f-MyTransform.Angle(position-MyPosition)<tolerance && MyTransform.InverseTransformPoint(position).x>0f;
+				return Mathf.Abs(90f-MyTransform.Angle(position-MyPosition))<tolerance && MyTransform.InverseTransformPoint(position).x>0f;
 			case DirectionEnum.Left:
-				return 90f-MyTransform.Angle(position-MyPosition)<tolerance && MyTransform.InverseTransformPoint(position).x<0f;
+				return Mathf.Abs(90f-MyTransform.Angle(position-MyPosition))<tolerance && MyTransform.InverseTransformPoint(position).x<0f;
 		}
 		return false;
 	}

@@ -375,6 +375,12 @@ public class MovementTests
 		Assert.True(m.TargetReached && cy.MyVelocity.magnitude < 0.1f);
 		Assert.False(m.TryBoost(30f));		// none so near the point
 		Assert.Equal(0, Engine.Exceptions);
+
+		// from rest, a ship to fly with its right side to a point behind it turns before it moves
+		NewScene();
+		m = Movers(V(700, 100))[0];
+		Run(0.3f, () => Drive(m, () => m.MoveTo(V(750, 0), 1f, 1f, false, CYMover.DirectionEnum.Right)));
+		Assert.Equal(V(700, 100), m.transform.position);
 	}
 
 	// a maneuver from the data run on a ship's controller, started with no direction
