@@ -322,7 +322,7 @@ public class CYAvoidance : MonoBehaviour
 			// object or pattern changes.
 			if (CurrentDirection == CorrectionEnum.left && origDirection == CorrectionEnum.right || CurrentDirection == CorrectionEnum.right && origDirection == CorrectionEnum.left) {
 				_oscillateCountLR++;
-				if (_oscillateCountLR == 2) {
+				if (_oscillateCountLR >= 2) {
 					CurrentDirection = origDirection;
 				}
 			} else {
@@ -568,7 +568,7 @@ public class CYAvoidance : MonoBehaviour
 		CorrectionEnum coorectionForBestTime = CorrectionEnum.none;
 		CorrectionEnum coorectionForMostSevere = CorrectionEnum.none;
 		float bestTime = 0f;
-		float mostSevere = float.MaxValue;
+		float mostSevere = float.MinValue;
 		
 		for (i = 0; i < _collisions.Count; i++)
 		{
@@ -598,8 +598,8 @@ public class CYAvoidance : MonoBehaviour
 				coorectionForBestTime = correction;
 			}
 
-			// The entry with the lowest ThreatLevel wins as most severe.
-			if (_collisions[i].ThreatLevel < mostSevere) {
+			// The entry with the highest ThreatLevel wins as most severe.
+			if (_collisions[i].ThreatLevel > mostSevere) {
 				mostSevere = _collisions[i].ThreatLevel;
 				coorectionForMostSevere = correction;
 			}
