@@ -325,10 +325,12 @@ public class CYWayPoint : PointBase
 		}
 		CYWayPoint wp = forward ? PrimaryBackward : PrimaryForward;
 		// The walk goes against the patrol direction until it reaches a waypoint with no further
-		// link, or comes back to this one on a closed loop. A loop that never returns here would
-		// not end.
-		while ((forward ? wp.NoBackward : wp.NoForward) ? false : wp != this)
+		// link, or comes back to this one on a closed loop, or meets another one again on a loop
+		// that never returns here.
+		List<CYWayPoint> seen = new List<CYWayPoint>();
+		while ((forward ? wp.NoBackward : wp.NoForward) ? false : wp != this && !seen.Contains(wp))
 		{
+			seen.Add(wp);
 			wp = forward ? wp.PrimaryBackward : wp.PrimaryForward;
 		}
 		return wp;
@@ -431,11 +433,12 @@ public class CYWayPoint : PointBase
 	//Check if the given way point can reach the target
 	private bool Reachable(CYWayPoint dest, bool forward, CYWayPoint stop = null)
 	{
-		// The walk stops at null, at its own start, or at the splitting waypoint, so loops that
-		// return to this waypoint or to the split end without looping forever.
-		for (CYWayPoint wp = forward ? PrimaryForward : PrimaryBackward; wp != null && wp != this && wp != stop; wp = forward ? wp.PrimaryForward : wp.PrimaryBackward)
+		// The walk counts this waypoint too, and stops at null, at the splitting waypoint, or at
+		// the first waypoint met again, so any loop on the way ends.
+		List<CYWayPoint> wps = GetCircuitWPs(forward);
+		for (int i = 0; i < wps.Count && wps[i] != stop; i++)
 		{
-			if (wp == dest)
+			if (wps[i] == dest)
 				return true;
 		}
 		return false;

@@ -164,6 +164,26 @@ public class PatrolTests : IDisposable
 	}
 
 	[Fact]
+	public void SplitBranchesMeetWhereTheyFirstJoin() {
+		Scene.Create();
+		// 0 < 1 > 2 > 3 and 0 > 2: a branch links straight to the join.
+		// 4 < 5 > 6 and 4 > 7 > 8: both branches run into the loop 6 > 9 > 10 > 8 > 6.
+		CYWayPoint[] wp = Points(new Vector3(0, 0, 0), new Vector3(100, 0, 60), new Vector3(100, 0, -60), new Vector3(200, 0, -60),
+			new Vector3(0, 0, 300), new Vector3(100, 0, 360), new Vector3(200, 0, 360), new Vector3(100, 0, 240), new Vector3(200, 0, 240),
+			new Vector3(300, 0, 360), new Vector3(300, 0, 240));
+		wp[0].Forward = new[] { wp[1], wp[2] }; wp[1].Forward = new[] { wp[2] }; wp[2].Forward = new[] { wp[3] };
+		wp[4].Forward = new[] { wp[5], wp[7] }; wp[5].Forward = new[] { wp[6] }; wp[7].Forward = new[] { wp[8] };
+		wp[6].Forward = new[] { wp[9] }; wp[9].Forward = new[] { wp[10] }; wp[10].Forward = new[] { wp[8] }; wp[8].Forward = new[] { wp[6] };
+		wp[0].Mode = wp[4].Mode = CYWayPoint.ModeEnum.split;
+		foreach (CYWayPoint w in wp)
+			w.gameObject.SetActive(true);
+		Engine.Step(Scene.Frame);
+		Assert.Same(wp[2], wp[0].RendezvousForward);
+		Assert.Same(wp[6], wp[4].RendezvousForward);
+		Assert.Equal(0, Engine.Exceptions);
+	}
+
+	[Fact]
 	public void PostHoldsReturnsWhenPushedAndSetPostMovesIt() {
 		Scene.Create();
 		Squad(null, new Vector3(100, 0, 100));
