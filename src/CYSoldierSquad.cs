@@ -202,12 +202,12 @@ public class CYSoldierSquad : MonoBehaviour, CYPoolableType {
 		}
 	}
 	/// <summary>
-	/// Ranks are scanned from the highest number down, so the result is the block that contains
-	/// index in the rank-sorted layout.
+	/// Ranks are scanned from the highest number down, skipping empty ones, so the result is the
+	/// block that contains index in the rank-sorted layout.
 	/// </summary>
 	int FindShipRank (int index) {
 		for (int r = ShipAIBase.NumShipTypes - 1; r >= 0; r--) {
-			if (index >= GetShipStart(r)) {
+			if (GetShipStart(r) >= 0 && index >= GetShipStart(r)) {
 				return r;
 			}
 		}

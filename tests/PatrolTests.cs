@@ -61,7 +61,14 @@ public class PatrolTests : IDisposable
 	public void SquadStartSortsShipsByRank() {
 		Scene.Create();
 		Squad(null, new Vector3(100, 0, 100));
+		// A member under an inactive child joins but never wakes, so its end goes unreported.
+		GameObject hold = new GameObject("Hold");
+		hold.SetActive(false);
+		hold.transform.parent = _squad.transform;
+		_squad.gameObject.SetActive(false);
 		ShipAIBase far = Scene.Ship(_squad, "T", 2, new Vector3(100, 0, 150), ShipAIBase.ShipTypeEnum.sniper);
+		far.transform.parent = hold.transform;
+		_squad.gameObject.SetActive(true);
 		Engine.Step(Scene.Frame);
 		Assert.Equal(new[] { _ships[1], _ships[2], _ships[0], far }, _squad.Ships);
 		Assert.Same(_ships[1], _squad.Leader);
@@ -70,6 +77,10 @@ public class PatrolTests : IDisposable
 		Assert.InRange(Vector3.Distance(new Vector3(100, 0, 105), _squad.CenterPoint), 0f, 0.01f);
 		Assert.All(_squad.Ships, s => Assert.Same(_squad, s.OriginalSquad));
 		Assert.All(_squad.Ships, s => Assert.Equal(ShipAIBase.ActionEnum.post, s.CurrentAction));
+		UnityEngine.Object.Destroy(far.gameObject);
+		Engine.Step(Scene.Frame);	// the squad weeds it out of its own rank
+		Assert.Equal(0, _squad.GetShipCount(2));
+		Assert.Null(_squad.RankLeader(2));
 		Assert.Equal(0, Engine.Exceptions);
 	}
 
