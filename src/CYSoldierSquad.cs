@@ -1667,7 +1667,7 @@ public class CYSoldierSquad : MonoBehaviour, CYPoolableType {
 		int breachers = 0;
 		for (int r = 0; r < _ships.Count; r++) {
 			if (_ships[r].DefendDisengaged && _ships[r].CurrentTacticalType != ShipAIBase.ShipTypeEnum.barracuda) {
-				breachers += GetShipCount (r);
+				breachers++;
 			}
 		}
 		foreach (ShipAIBase friend in _ships) {
