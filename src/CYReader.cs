@@ -209,6 +209,8 @@ public class CYReader
 		}
 
 		DataAsString = data;
+		_dataIndex = 0;
+		_keepChar = false;
 		CurrentFileName = "datastring";
 		NewCurrentLine();
 	}
@@ -329,7 +331,7 @@ public class CYReader
 				else { // including another (sub)level
 					string path;
 					if (_keepChar) {
-						path = CurrentFile.ReadToKeyword(_Include);
+						path = ReadToKeyword(_Include);
 					}
 
                     if (Token1.Contains("assets/mapeditor/levels/bases/")) {
@@ -338,6 +340,18 @@ public class CYReader
                     else {
                         CreateFileStream(Application.persistentDataPath + "/LocalLevels/" + Token1 + ".tmx");
                     }
+				}
+				// A file that could not be opened leaves the includer reading on: string data reads
+				// the included text inline, so its kept character is not read again at the end; a
+				// file reads on from its kept character, as if the include were not there.
+				if (_fileStack.Count != 0 && _fileStack.Peek().File == _data) {
+					if (DataIsString) {
+						_fileStack.Peek().Keep = (char)0;
+					}
+					else {
+						_keepChar = (_fileStack.Peek().Keep != 0);
+						CurrentLineNumber = _fileStack.Pop().Line;
+					}
 				}
 			}
 			else if (Token0 == _EndInclude) {
@@ -385,8 +399,8 @@ public class CYReader
 						_parserState = ParserStateType.aftertoken;
 					}
 					else if (_currentChar == _Comment) {
-						_savedParserState = ParserStateType.aftertoken;
-						_parserState = ParserStateType.comment;
+						// A slash inside a token is part of it, as in a file path.
+						ExtendToken(_currentChar);
 					}
 					else if (MemberOf(_currentChar, _Separators)) {
 						// A closing parenthesis behaves like the end of a token, so a new token
@@ -445,8 +459,7 @@ public class CYReader
 			case ParserStateType.aftersep: // shouldn't get data after a separator before the sync char!
 				return false;
 			case ParserStateType.comment:
-				// A comment that followed a finished token or a token in progress still yields
-				// that token.
+				// A comment that followed a finished token still yields that token.
 				return (_savedParserState == ParserStateType.aftersep ? false : ( _savedParserState == ParserStateType.start ? false : true));
 			default:
 				return false; // still in the parser start state
@@ -469,8 +482,8 @@ public class CYReader
 			return true;
 		}
 		else if (DataIsString) {
-			// Returns false at the end of either source. If neither a string nor a file was
-			// loaded, it returns true with the stale character.
+			// Returns false at the end of either source, or if neither a string nor a file was
+			// loaded.
 			if (_dataIndex == DataAsString.Length) {
 				return false;
 			}
@@ -483,6 +496,9 @@ public class CYReader
 			if (tmp < 0)
 				return false;
 			_currentChar = (char)tmp;
+		}
+		else {
+			return false;
 		}
 		
 		CheckSpecialChars();
@@ -554,6 +570,13 @@ public class CYReader
 			DataAsFile.Close();
 			DataAsFile.Dispose();
 		}
+		if (_fileStack != null) {
+			foreach (FileStackType fs in _fileStack) {
+				if (fs.File is StreamReader) {
+					(fs.File as StreamReader).Close();
+				}
+			}
+		}
 	}
 
 	// support method - read the contents of the file to see if there is an embedded 'include' command.
@@ -619,6 +642,8 @@ public class CYReader
             return null;
         }
 
-		return sr.ReadToEnd();
+		using (sr) {
+			return sr.ReadToEnd();
+		}
 	}
 }

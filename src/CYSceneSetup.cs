@@ -54,7 +54,7 @@ public class CYSceneSetup : MonoBehaviour
 		}
 	}
 
-	// An empty text would leave CYReader reading for ever, so it is reported instead.
+	// A missing or empty data file is reported.
 	TextAsset LoadData(string file) {
 		string path = Application.dataPath + "/" + file;
 		string text = CYReader.ReadFileContents(path);

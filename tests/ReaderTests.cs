@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading.Tasks;
 using UnityEngine;
 using Xunit;
 
@@ -26,14 +27,16 @@ public class ReaderTests : IDisposable
 	public void ReadsStatementsSeparatorsCommentsAndIncludes() {
 		string dir = _dir;
 		Application.dataPath = dir;
-		File.WriteAllText(dir + "/inc.txt", "/ included\nx = (1, 2)\n");
-		File.WriteAllText(dir + "/main.txt", "/ header\na = 1, 2 b: c / note\ninclude: inc.txt\nd(e,\n f) g\n");
-		Assert.Equal(new[] { "main.txt:a|1|2", "main.txt:b|c", "inc.txt:x|1|2", "main.txt:d|e|f", "main.txt:g" },
+		Directory.CreateDirectory(dir + "/sub");
+		File.WriteAllText(dir + "/sub/inc.txt", "/ included\nx = (1, 2)\ninclude: none.txt\ny\n");
+		File.WriteAllText(dir + "/main.txt", "/ header\na = 1, 2 b: c / note\ninclude: sub/inc.txt\nd(e,\n f) g\n");
+		Application.logToConsole = false;
+		Assert.Equal(new[] { "main.txt:a|1|2", "main.txt:b|c", "inc.txt:x|1|2", "inc.txt:y", "main.txt:d|e|f", "main.txt:g" },
 			Read(new CYReader(dir + "/main.txt", false)));
 	}
 
 	[Fact]
-	public void EndOfDataKeepTokensAndInlineIncludes() {
+	public async Task EndOfDataKeepTokensAndInlineIncludes() {
 		// a dangling separator or a lone comment ends the data; a comment after a token keeps it
 		Assert.Empty(Read(new CYReader("a, b,", true)));
 		Assert.Empty(Read(new CYReader("/ only a comment", true)));
@@ -49,6 +52,15 @@ public class ReaderTests : IDisposable
 		Application.dataPath = _dir;
 		Assert.Equal(new[] { "missing.txt:q", "datastring:s" },
 			Read(new CYReader("include: missing.txt\nq end-include s", true)));
+		Assert.Equal(new[] { "missing.txt:q" }, Read(new CYReader("include: missing.txt\nq", true)));
+		// no data, or new data after a statement
+		Task<int> none = Task.Run(() => Read(new CYReader("", true)).Count + Read(new CYReader(_dir + "/none.txt", false)).Count);
+		Assert.Same(none, await Task.WhenAny(none, Task.Delay(5000)));
+		Assert.Equal(0, await none);
+		r = new CYReader("p = 1 q", true);
+		r.Next();
+		r.SetTokens("x y");
+		Assert.Equal("x", r.Token0);
 		// an include without a name stops the reader
 		Assert.Empty(Read(new CYReader("include\n", true)));
 	}
