@@ -572,7 +572,7 @@ public class CYShipData {
 					}
 					// Weights start at token 1. They must be non-negative, but unlike the chances
 					// they have no upper limit of 100. The line needs at least four tokens.
-					chances = GetDodgeChances(cyr.Tokens, 1, false);
+					chances = (cyr.NumTokens < 4 ? null : GetDodgeChances(cyr.Tokens, 1, false));
 					if (chances == null) {
 						Debug.LogError(string.Format("CYShipData.Setup: invalid Dodge weight for {0} in profile {1}", cyr.Token0, profileName));
 						return;

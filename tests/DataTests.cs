@@ -137,5 +137,9 @@ public class DataTests : IDisposable
 		Assert.Equal(7f, CYShipData.GetShipData("b").Points);	// the included profile is a base
 		Assert.Contains("CYShipData.Setup: cannot find Dodge 'Missing' for b", _errors);
 		Assert.False(CYShipData.ShipData.ContainsKey("c"));	// an unknown dodge stops the load
+		// so does a weight line with too few weights
+		CYShipData.Setup(new TextAsset("Profile: d\n\tDodge: A\n\tDodgeChance: Facing, 1, 2, 3\n\t\tA: 1, 2\nProfile: e\n"));
+		Assert.Contains("CYShipData.Setup: invalid Dodge weight for A in profile d", _errors);
+		Assert.False(CYShipData.ShipData.ContainsKey("e"));
 	}
 }
