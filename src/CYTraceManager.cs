@@ -302,7 +302,7 @@ public class CYTraceManager : MonoBehaviour
     public static void TraceLine(GameObject obj)
     {
         StreamWriter file = GetAgentFile(obj);
-        // Empty line to the agent's file; GetAgentFile throws if obj is null.
+        // Empty line to the agent's file, or the shared file if obj is null.
         WriteLine((file == null ? TraceFile : file));
     }
 
@@ -499,7 +499,7 @@ public class CYTraceManager : MonoBehaviour
     {
         // Null here means the caller writes to TraceFile, which is itself null under NoFiles, so
         // output then reaches the console only.
-        if (NoFiles || _quitting) return null;              // no files?
+        if (NoFiles || _quitting || obj == null) return null;   // no files or no object?
         CYTraceOptions t = obj.GetComponent<CYTraceOptions>();
         // Per-agent files need the global SeparateFiles or the object's own SeparateFile.
         if (!SeparateFiles)                                 // if defaulting to shared files
@@ -510,8 +510,7 @@ public class CYTraceManager : MonoBehaviour
         if (AgentTraceFiles == null)                        // initialize if needed
             AgentTraceFiles = new Dictionary<GameObject, StreamWriter>();
         StreamWriter file = null;
-        // Keyed by the GameObject; a file closed by CloseAgentFile stays in the map and is
-        // returned again.
+        // Keyed by the GameObject; CloseAgentFile drops the object's file from the map.
         if (AgentTraceFiles.ContainsKey(obj))               // if already made it
         {
             file = AgentTraceFiles[obj];
@@ -526,8 +525,8 @@ public class CYTraceManager : MonoBehaviour
             else
                 _filename += t.FileName;
             // _fullFilePath is set only by Setup, so Setup must run before any per-agent file is
-            // made. The constructor throws on failure rather than returning null.
-            file = new StreamWriter(_filename);
+            // made. A file that cannot be made is left null and reported.
+            try { file = new StreamWriter(_filename); } catch (System.Exception) { }
             if (file == null)
             {
                 string msg = string.Format("CYTraceMgr.GetAgentFile: cannot open trace file {0}", _filename);
@@ -579,7 +578,7 @@ public class CYTraceManager : MonoBehaviour
         Enabled = false;        // turns it off, avoid opening files again.
         _quitting = true;       // and just in case
 
-        if (!NoFiles)
+        if (!NoFiles && _fullFilePath != null)    // if Setup opened files
         {
             // Opens a fresh file so late writes from other shutdown code have a target instead of
             // a closed writer.
@@ -601,10 +600,13 @@ public class CYTraceManager : MonoBehaviour
 
     public static void CloseAgentFile(GameObject a)
     {
-        // Closes the writer but leaves it in the map; later writes for this object would hit a
-        // closed writer.
+        // Closes the writer and drops it from the map, so a later write for this object makes a
+        // new one.
         if (AgentTraceFiles != null && AgentTraceFiles.ContainsKey(a))
+        {
             AgentTraceFiles[a].Close();
+            AgentTraceFiles.Remove(a);
+        }
     }
 
     /// <summary>

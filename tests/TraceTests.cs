@@ -71,7 +71,8 @@ public class TraceTests : IDisposable
 		CYTraceManager.ErrorLine("bad");
 		CYTraceManager.TraceLine(guard, "guard line");
 		CYTraceManager.TraceLine(scout.gameObject, "own line");
-		Assert.Equal("  3.500  shared 1\n  3.500  ERROR: bad\n  3.500  guard:G1  guard line\n", Read("CYtrace"));
+		CYTraceManager.WarningLine((GameObject)null, "none");
+		Assert.Equal("  3.500  shared 1\n  3.500  ERROR: bad\n  3.500  guard:G1  guard line\n  3.500    WARNING: none\n", Read("CYtrace"));
 		Assert.Equal("  3.500  scout:S1  own line\n", Read("CYtrace.scout-S1"));
 	}
 
