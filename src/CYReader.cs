@@ -332,6 +332,7 @@ public class CYReader
 					string path;
 					if (_keepChar) {
 						path = ReadToKeyword(_Include);
+						_fileStack.Peek().Keep = (char)0; // the kept character was read with it
 					}
 
                     if (Token1.Contains("assets/mapeditor/levels/bases/")) {

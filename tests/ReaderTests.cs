@@ -53,6 +53,11 @@ public class ReaderTests : IDisposable
 		Assert.Equal(new[] { "missing.txt:q", "datastring:s" },
 			Read(new CYReader("include: missing.txt\nq end-include s", true)));
 		Assert.Equal(new[] { "missing.txt:q" }, Read(new CYReader("include: missing.txt\nq", true)));
+		// a base level named by its folder is read in place of the text up to end-include
+		string bases = Path.GetRelativePath(Environment.CurrentDirectory, _dir) + "/assets/mapeditor/levels/bases/";
+		Directory.CreateDirectory(bases);
+		File.WriteAllText(bases + "lvl.tmx", "x\n");
+		Assert.Equal(new[] { "lvl.tmx:x", "datastring:r" }, Read(new CYReader("include: " + bases + "lvl\nq\nend-include\nr", true)));
 		// no data, or new data after a statement
 		Task<int> none = Task.Run(() => Read(new CYReader("", true)).Count + Read(new CYReader(_dir + "/none.txt", false)).Count);
 		Assert.Same(none, await Task.WhenAny(none, Task.Delay(5000)));
