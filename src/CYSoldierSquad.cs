@@ -1492,8 +1492,7 @@ public class CYSoldierSquad : MonoBehaviour, CYPoolableType {
 		s.MinRadialSearchAngle = MinRadialSearchAngle;
 		s.MaxRadialSearchAngle = MaxRadialSearchAngle;
 		for (int i = 0; i < _threats.Count; i++) {
-			ThreatRecord t = ThreatRecord.NewThreatRecord (_threats[i]);
-			s._threats.Add (t);
+			s._threats.Add (ThreatRecord.NewThreatRecord (_threats[i]));
 		}
 		s.TriggerRange = TriggerRange;
 		s.TriggerChance = TriggerChance;
@@ -1594,11 +1593,11 @@ public class CYSoldierSquad : MonoBehaviour, CYPoolableType {
 			// A forced re-engage check runs only if this squad already had disengaged ships,
 			// because only then can the merge push the totals past a ship's limits. The incoming
 			// ships are placed at the front of the list.
-			bool added = _disengaged.Count > 0;
+			bool hadDisengaged = _disengaged.Count > 0;
 			for (int i = squad._disengaged.Count - 1; i >= 0; i--) {
 				_disengaged.Insert (0, squad._disengaged[i]);
 			}
-			if (added) {
+			if (hadDisengaged) {
 				CheckForcedReengage();
 			}
 		}
@@ -1664,17 +1663,17 @@ public class CYSoldierSquad : MonoBehaviour, CYPoolableType {
 	ShipAIBase FindProtector (Transform ship, bool forDisengaged, bool steal) {
 		ShipAIBase s = null;
 		float d = float.MaxValue;
-		int breachers = 0;
+		int defenders = 0;
 		for (int r = 0; r < _ships.Count; r++) {
 			if (_ships[r].DefendDisengaged && _ships[r].CurrentTacticalType != ShipAIBase.ShipTypeEnum.barracuda) {
-				breachers++;
+				defenders++;
 			}
 		}
 		foreach (ShipAIBase friend in _ships) {
 			if (friend.MyTransform == ship) {
 				continue;
 			}
-			if (friend.CurrentTacticalType == ShipAIBase.ShipTypeEnum.barracuda && breachers > 0) {
+			if (friend.CurrentTacticalType == ShipAIBase.ShipTypeEnum.barracuda && defenders > 0) {
 				continue;
 			}
 			if (forDisengaged && !friend.DefendDisengaged) {
@@ -2165,7 +2164,7 @@ public class CYSoldierSquad : MonoBehaviour, CYPoolableType {
 				CYTimer.Reset (ref _tacticalTimers[i]);
 			}
 		}
-		ThreatRecord.Recycle ((IList<ThreatRecord>)_threats);
+		ThreatRecord.Recycle (_threats);
 	}
 
 	void InitMajor() {
@@ -2266,7 +2265,7 @@ public class CYSoldierSquad : MonoBehaviour, CYPoolableType {
 		List<Vector3> candidates = new List<Vector3>();
 		// There are 16 radials at 30 range. Only radials with more than 15 units open are used,
 		// and cover points further than 15 away are the fallback.
-		for (int i = 0; i < 16; i++) {
+		for (int i = 0; i < RadialAnalysis.NumRadials; i++) {
 			if (RADIAL.RadialDistances[i] > 15f) {
 				candidates.Add (RADIAL.RadialPositions[i]);
 			}
@@ -2308,7 +2307,7 @@ public class CYSoldierSquad : MonoBehaviour, CYPoolableType {
 		List<float> radialAngles = new List<float>();
 		int best = -1;
 		float bestAngle = float.MinValue;
-		for (int i = 0; i < 16; i++) {
+		for (int i = 0; i < RadialAnalysis.NumRadials; i++) {
 			if (!CYLeash.OutOfRange (Leash, RadialPositions[i]) && RadialDistances[i] > RadialInspectRange * 0.8f) {
 				float angle = Vector3.Angle (direction, RadialPositions[i] - RadialCenter);
 				// Candidates are sorted by descending angle from the last hub direction, so
@@ -2384,7 +2383,7 @@ public class CYSoldierSquad : MonoBehaviour, CYPoolableType {
 			}
 		}
 		bestAngle = float.MinValue;
-		for (int i = 0; i < 16; i++) {
+		for (int i = 0; i < RadialAnalysis.NumRadials; i++) {
 			if (RadialPositions[i] != Vector3.zero && !CYLeash.OutOfRange (Leash, RadialPositions[i])) {
 				float angle = Vector3.Angle (direction, RadialPositions[i] - RadialCenter);
 				if (angle > bestAngle) {
@@ -2674,7 +2673,7 @@ public class CYSoldierSquad : MonoBehaviour, CYPoolableType {
 			}
 		}
 		int available = 0;
-		for (int i = 0; i < 16; i++) {
+		for (int i = 0; i < RadialAnalysis.NumRadials; i++) {
 			if (_ships[GetShipStart(ordinal)].RadialDistanceOkay (RadialDistances[i])) {
 				available++;
 			}
@@ -2689,11 +2688,11 @@ public class CYSoldierSquad : MonoBehaviour, CYPoolableType {
 		// usable radials and 3 ships, the step is 2.67, and a start of 5 picks rounded positions
 		// 5, 8 and 10 when they are usable. The loop ends because available is above zero, so
 		// every pass over 16 finds a usable slot.
-		float next = CYDice.Next (16);
+		float next = CYDice.Next (RadialAnalysis.NumRadials);
 		float step = (float)available / GetShipCount (ordinal);
 		int picked = 0;
 		while (picked < GetShipCount (ordinal)) {
-			int radial = Mathf.RoundToInt (next) % 16;
+			int radial = Mathf.RoundToInt (next) % RadialAnalysis.NumRadials;
 			if (_ships[GetShipStart(ordinal)].RadialDistanceOkay (RadialDistances[radial])) {
 				radials.Add (radial);
 				next += step;
@@ -2793,21 +2792,21 @@ public class CYSoldierSquad : MonoBehaviour, CYPoolableType {
 		}
 		rp = RadialAnalysis.RadialMod (radial + 3);
 		if (rp < 0) {
-			rp = 16 + rp;
+			rp = RadialAnalysis.NumRadials + rp;
 		}
 		if (ship.RadialDistanceOkay (RadialDistances[rp])) {
 			return rp;
 		}
 		rp = RadialAnalysis.RadialMod (radial - 4);
 		if (rp < 0) {
-			rp = 16 + rp;
+			rp = RadialAnalysis.NumRadials + rp;
 		}
 		if (ship.RadialDistanceOkay (RadialDistances[rp])) {
 			return rp;
 		}
 		rp = RadialAnalysis.RadialMod (radial - 5);
 		if (rp < 0) {
-			rp = 16 + rp;
+			rp = RadialAnalysis.NumRadials + rp;
 		}
 		if (ship.RadialDistanceOkay (RadialDistances[rp])) {
 			return rp;
@@ -3004,7 +3003,7 @@ public class CYSoldierSquad : MonoBehaviour, CYPoolableType {
 			return;
 		}
 		float closest = float.MaxValue;
-		for (int i = 0; i < 16; i++) {
+		for (int i = 0; i < RadialAnalysis.NumRadials; i++) {
 			if (RadialDistances[i] > 0) {
 				float d = leader.MyPosition.Distance (RadialPositions[i]);
 				if (d < closest) {
@@ -3013,7 +3012,7 @@ public class CYSoldierSquad : MonoBehaviour, CYPoolableType {
 				}
 			}
 		}
-		if (ApproachRadial (leader.Rank) < 0 || ApproachRadial (leader.Rank) >= 16 || RadialPositions[ApproachRadial (leader.Rank)] == Vector3.zero) {
+		if (ApproachRadial (leader.Rank) < 0 || ApproachRadial (leader.Rank) >= RadialAnalysis.NumRadials || RadialPositions[ApproachRadial (leader.Rank)] == Vector3.zero) {
 			ApproachPositionIsLeader (leader);
 			if (CYTraceManager.Warnings) {
 				string msg = "CYSoldierSquad.GetApproachPosition: Failed to get approach position, using Leader";
@@ -3047,7 +3046,7 @@ public class CYSoldierSquad : MonoBehaviour, CYPoolableType {
 			return;
 		}
 		List<int> radials = new List<int> (6);
-		for (int i = 0; i < 16; i++) {
+		for (int i = 0; i < RadialAnalysis.NumRadials; i++) {
 			if (leader.RadialDistanceOkay (RadialDistances[i])) {
 				// The list keeps at most the 6 usable radials with the greatest open distance,
 				// sorted by distance in descending order. Radials that would land in slot 5 or
@@ -3442,14 +3441,14 @@ public class CYSoldierSquad : MonoBehaviour, CYPoolableType {
 
 	internal void ResetCheckIn() {
 		CheckinWP = null;
-		foreach (ShipAIBase leader in _ships) {
-			leader.CheckedIn = false;
+		foreach (ShipAIBase s in _ships) {
+			s.CheckedIn = false;
 		}
 	}
 	internal int CheckedIn() {
 		int c = 0;
-		foreach (ShipAIBase leader in _ships) {
-			if (leader.CheckedIn) {
+		foreach (ShipAIBase s in _ships) {
+			if (s.CheckedIn) {
 				c++;
 			}
 		}
@@ -3473,7 +3472,7 @@ public class CYSoldierSquad : MonoBehaviour, CYPoolableType {
 	}
 
 	static void InitColors() {
-		_colorMembers = Color.Lerp (Color.cyan, Color.white, _SpeedAccumWeight);
+		_colorMembers = Color.Lerp (Color.cyan, Color.white, 0.9f);
 		_colorHeading = Color.Lerp (Color.magenta, Color.white, 0.5f);
 		_colorLeaders = Color.Lerp (Color.white, Color.blue, 0.5f);
 		_colorRadials = Color.Lerp (Color.white, Color.yellow, 0.5f);
@@ -3547,9 +3546,9 @@ public class CYSoldierSquad : MonoBehaviour, CYPoolableType {
 		}
 		if (DrawRadials) {
 			Gizmos.color = _colorRadials;
-			foreach (Vector3 js in RadialPositions) {
-				if (js != Vector3.zero) {
-					Gizmos.DrawWireSphere (js + Vector3.up * 10, 0.5f);
+			foreach (Vector3 radial in RadialPositions) {
+				if (radial != Vector3.zero) {
+					Gizmos.DrawWireSphere (radial + Vector3.up * 10, 0.5f);
 				}
 			}
 			for (int i = 0; i < ShipAIBase.NumShipTypes; i++) {
@@ -3587,9 +3586,9 @@ public class CYSoldierSquad : MonoBehaviour, CYPoolableType {
 							}
 						}
 					}
-					int j, e;
-					if (ShipStartEnd (i, out j, out e)) {
-						for (int s = j; s < e; s++) {
+					int start, end;
+					if (ShipStartEnd (i, out start, out end)) {
+						for (int s = start; s < end; s++) {
 							if (_ships[s].CurrentTacticalType == ShipAIBase.ShipTypeEnum.barracuda) {
 								if (_barracudaTactics[i] == null) {
 									continue;
