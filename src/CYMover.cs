@@ -1077,8 +1077,7 @@ public class CYMover : MonoBehaviour
 		// _rotateSpeed scales the requested direction vector, and so the turn rate passed to
 		// CY.Rotate.
 		Vector3 directionToLook=(pos-MyPosition).normalized*_rotateSpeed;
-		DirectionEnum target = (targetDirection==DirectionEnum.none?_targetDirection:targetDirection);
-		switch(target)
+		switch(targetDirection==DirectionEnum.none?_targetDirection:targetDirection)
 		{
 			case DirectionEnum.Forward:
 				CY.Rotate(directionToLook);
@@ -1374,10 +1373,9 @@ public class CYMover : MonoBehaviour
 			// With no waiting object, the ship faces the goal and thrusts opposite to its move
 			// direction. Otherwise it faces the object and backs away.
 			LookAtCurrentGoal();
-			Vector3 velocity=MyVelocity;
 			// From standstill, thrust waits until the ship faces within 10 degrees, so it does not
 			// launch sideways.
-			if(velocity.magnitude==0f && !LookingAt(CurrentGoal,10f))
+			if(MyVelocity.magnitude==0f && !LookingAt(CurrentGoal,10f))
 				return;
 		}
 		else

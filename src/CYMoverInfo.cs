@@ -149,8 +149,7 @@ public class CYMoverInfo : CYCollisionInfo {
 				dir.z = dir.y;
 				dir.y = 0;
 				dir *= TestLineIntersects;
-				bool blocked = VectorIntersects(origin, dir);
-				if (blocked) {
+				if (VectorIntersects(origin, dir)) {
 					Gizmos.color = Color.red;
 				}
 				else {
