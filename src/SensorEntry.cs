@@ -11,8 +11,8 @@ public class SensorEntry : CYPoolableType
 	public Vector3 Velocity = Vector3.zero;
 	
 	//MEMORY pool
-	private const int _ContactStartSize = 10;
-	private const int _ContactBlockSize = 10;
+	private const int _EntryStartSize = 10;
+	private const int _EntryBlockSize = 10;
 	private static CYObjectPool<SensorEntry> _pool;
 	
 	public SensorEntry()
@@ -50,7 +50,7 @@ public class SensorEntry : CYPoolableType
 	//MEMORY pool management
 	static SensorEntry()
 	{		
-		_pool = new CYObjectPool<SensorEntry>(_ContactStartSize, _ContactBlockSize, true);
+		_pool = new CYObjectPool<SensorEntry>(_EntryStartSize, _EntryBlockSize, true);
 	}
 	
 	public static SensorEntry NewSensorEntry(SightReference sr)

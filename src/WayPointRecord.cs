@@ -32,8 +32,8 @@ public class WayPointRecord : CYPoolableType
 	}
 	
 	//MEMORY pool
-	private const int _ContactStartSize = 100;
-	private const int _ContactBlockSize = 20;
+	private const int _RecordStartSize = 100;
+	private const int _RecordBlockSize = 20;
 	private static CYObjectPool<WayPointRecord> _pool;
 	
 	public void ObjectPoolInit()
@@ -55,7 +55,7 @@ public class WayPointRecord : CYPoolableType
 	
 	static WayPointRecord()
 	{		
-		_pool = new CYObjectPool<WayPointRecord>(_ContactStartSize, _ContactBlockSize, true);
+		_pool = new CYObjectPool<WayPointRecord>(_RecordStartSize, _RecordBlockSize, true);
 	}
 	
 	public static WayPointRecord NewWayPointRecord(PointBase p)
