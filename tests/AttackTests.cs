@@ -5,7 +5,7 @@ using Xunit;
 using Type = ShipAIBase.ShipTypeEnum;
 using Phase = ShipAIBase.AttackEnum;
 
-// Jobs 7 to 10 and 18: the ship types' attacks on the player, watch, tactic switching, dodges and
+// The ship types' attacks on the player, watch, tactic switching, dodges and
 // clear paths, on a squad at its post (no route) that senses the player 60 units ahead.
 public class AttackTests
 {

@@ -9,7 +9,7 @@ using Xunit;
 public class DataTests : IDisposable
 {
 	List<string> _errors = new List<string>();
-	readonly string _dir = Directory.CreateTempSubdirectory("cyG5").FullName;
+	readonly string _dir = Directory.CreateTempSubdirectory("cyData").FullName;
 
 	public DataTests() {
 		Application.dataPath = AppContext.BaseDirectory + "Data";

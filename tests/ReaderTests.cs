@@ -8,7 +8,7 @@ using Xunit;
 public class ReaderTests : IDisposable
 {
 	readonly string _dataPath = Application.dataPath;
-	readonly string _dir = Directory.CreateTempSubdirectory("cyF").FullName;
+	readonly string _dir = Directory.CreateTempSubdirectory("cyReader").FullName;
 
 	public void Dispose() {
 		Application.dataPath = _dataPath;

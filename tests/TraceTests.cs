@@ -5,7 +5,7 @@ using Xunit;
 
 public class TraceTests : IDisposable
 {
-	string _dir = Directory.CreateTempSubdirectory("cyF").FullName;
+	string _dir = Directory.CreateTempSubdirectory("cyTrace").FullName;
 	readonly string _dataPath = Application.dataPath;
 
 	public TraceTests() {
