@@ -329,9 +329,8 @@ public class CYReader
 					_fileStack.Pop(); // false alarm. don't have a file/data point... no nesting.
 				}
 				else { // including another (sub)level
-					string path;
 					if (_keepChar) {
-						path = ReadToKeyword(_Include);
+						ReadToKeyword(_Include);
 						_fileStack.Peek().Keep = (char)0; // the kept character was read with it
 					}
 
