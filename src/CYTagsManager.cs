@@ -115,8 +115,7 @@ public class CYTagsManager {
 		}
 		// Bits are handed out in definition order; the byte counter wraps after 256 tags, so more
 		// than 255 simple tags would reuse offsets.
-		byte next = _nextOffset++;
-		int i = next;
+		int i = _nextOffset++;
 		// Offset 37 lands in word 37/32 = 1 as bit 37%32 = 5, mask 0x20.
 		TagRecords.Add (tag, new TagRecord ((byte) (i / _WordLength), 1u << (i % _WordLength)));
 	}
@@ -459,19 +458,19 @@ public class CYTagsManager {
 			return false;
 
 		// do not lowercase tag, tags ARE case sensitive
-		string roper = s.Trim ();
-		if (roper.Length == 0)
+		string tag = s.Trim ();
+		if (tag.Length == 0)
 			return false;
 
-		if (!ObjectLists.ContainsKey (roper)) {
-			s = string.Format ("CYTagsManager.AddObjectToList: cannot find tag {0}", roper);
+		if (!ObjectLists.ContainsKey (tag)) {
+			s = string.Format ("CYTagsManager.AddObjectToList: cannot find tag {0}", tag);
 			CYTraceManager.ErrorLine (s);
 			Debug.LogError (s);
 			return false;
 		}
-		List<GameObject> todo = ObjectLists [roper];
-		if (!todo.Contains (obj))
-			todo.Add (obj);
+		List<GameObject> list = ObjectLists [tag];
+		if (!list.Contains (obj))
+			list.Add (obj);
 		return true;
 	}
 
@@ -494,24 +493,24 @@ public class CYTagsManager {
 			}
 
 			// do not lowercase tag, tags ARE case sensitive
-			string roper = s.Trim ();
-			if (roper.Length == 0) {
+			string tag = s.Trim ();
+			if (tag.Length == 0) {
 				string t = string.Format ("CYTagsManager.AddObjectToLists: empty tag");
 				CYTraceManager.ErrorLine (t);
 				Debug.LogError (t);
 				continue;
 			}
 
-			if (!ObjectLists.ContainsKey (roper)) {
-				string t = string.Format ("CYTagsManager.AddObjectToLists: list with tag {0} not found", roper);
+			if (!ObjectLists.ContainsKey (tag)) {
+				string t = string.Format ("CYTagsManager.AddObjectToLists: list with tag {0} not found", tag);
 				CYTraceManager.ErrorLine (t);
 				Debug.LogError (t);
 				rv = false;
 				continue;
 			}
-			List<GameObject> todo = ObjectLists [roper];
-			if (!todo.Contains (obj))
-				todo.Add (obj);
+			List<GameObject> list = ObjectLists [tag];
+			if (!list.Contains (obj))
+				list.Add (obj);
 		}
 		return rv;
 	}
