@@ -519,17 +519,17 @@ public class CYTraceManager : MonoBehaviour
         {
             // Default name is base name, agent name and ID, e.g. "CYtrace.Guard-42" in the trace
             // folder.
-            string _filename = _fullFilePath;
+            string path = _fullFilePath;
             if (t == null || t.FileName == null || t.FileName == "")
-                _filename += string.Format("{0}.{1}-{2}", FileName, obj.name, ObjectID(obj, t));
+                path += string.Format("{0}.{1}-{2}", FileName, obj.name, ObjectID(obj, t));
             else
-                _filename += t.FileName;
+                path += t.FileName;
             // _fullFilePath is set only by Setup, so Setup must run before any per-agent file is
             // made. A file that cannot be made is left null and reported.
-            try { file = new StreamWriter(_filename); } catch (System.Exception) { }
+            try { file = new StreamWriter(path); } catch (System.Exception) { }
             if (file == null)
             {
-                string msg = string.Format("CYTraceMgr.GetAgentFile: cannot open trace file {0}", _filename);
+                string msg = string.Format("CYTraceMgr.GetAgentFile: cannot open trace file {0}", path);
                 CYTraceManager.ErrorLine(msg);      // put in main trace file
                 Debug.LogError(msg);         // put in unity console
             }
