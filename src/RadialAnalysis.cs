@@ -256,8 +256,8 @@ public class RadialAnalysis
 				Vector3 pos = hits[j].point + (axis * offset);
 				// Drops points with LOS geometry directly above them (checked from height 200), so
 				// roofed spots are not used.
-				Vector3 go = new Vector3(pos.x, 200f, pos.z); 
-				if (!Physics.Raycast(go, (pos - go), 200f, CYTagsManager.LOSSimpleMask.value))
+				Vector3 above = new Vector3(pos.x, 200f, pos.z); 
+				if (!Physics.Raycast(above, (pos - above), 200f, CYTagsManager.LOSSimpleMask.value))
 				{
 					_currentHits.Add(hits[j].collider);
 					CoverPointSet cps = _cpSets.Find(p => p.Col == hits[j].collider);
@@ -346,8 +346,8 @@ public class RadialAnalysis
 			for (int j = 0; j < hits.Length; j++) 
 			{
 				Vector3 pos = hits[j].point + (_radialOffsets360[i] * offset);
-				Vector3 go = new Vector3(pos.x, 200f, pos.z); 
-				if (!Physics.Raycast(go, (pos - go), 200f, CYTagsManager.LOSSimpleMask.value))
+				Vector3 above = new Vector3(pos.x, 200f, pos.z); 
+				if (!Physics.Raycast(above, (pos - above), 200f, CYTagsManager.LOSSimpleMask.value))
 				{
 					_currentHits.Add(hits[j].collider);
 					anyHit = true;
@@ -417,12 +417,12 @@ public class RadialAnalysis
 			}
 		}
 		
-		int findex = 2;
+		int spacing = 2;
 		
 		if (missHits > 2)
 		{
 			minPosDist = range * .75f;
-			findex = 1;
+			spacing = 1;
 		}
 		
 		// skip is a countdown so added radial positions are spread apart. Any unusable radial
@@ -437,7 +437,7 @@ public class RadialAnalysis
 			else if (skip == 0)
 			{
 				_coverPositions.Add(_radialPositions[i]);
-				skip = findex;
+				skip = spacing;
 			} 
 			else 
 			{
