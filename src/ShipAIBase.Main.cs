@@ -457,8 +457,8 @@ public partial class ShipAIBase : MonoBehaviour
 		if (c != null)
 		{
 			axis = dp - MyPosition;
-			float cp = LOS.CheckSpace(MyPosition,axis,axis.magnitude,0);
-			dp = MyPosition + axis.normalized * (cp - 4.0f);
+			float freeSpace = LOS.CheckSpace(MyPosition,axis,axis.magnitude,0);
+			dp = MyPosition + axis.normalized * (freeSpace - 4.0f);
 		}
 		
 		return dp;
@@ -876,10 +876,10 @@ public partial class ShipAIBase : MonoBehaviour
 			return false;
 
 		Transform dodgingFrom = Squad.TargetHasAttackSegment? Squad.Target : Target;
-		float signedAngle = dodgingFrom.Angle(MyPosition - dodgingFrom.position);
+		float aimAngle = dodgingFrom.Angle(MyPosition - dodgingFrom.position);
 
 		// Dodging is only considered when the ship is within 15 degrees of the shooter's aim.
-		if (signedAngle > 15.0f)
+		if (aimAngle > 15.0f)
 			return false;
 
 		Vector3 dodgeDirection = GetDodgeDirection(dodgingFrom);
@@ -898,25 +898,25 @@ public partial class ShipAIBase : MonoBehaviour
 
 		/// Now get a list of chances from the list of dodges and then pick from those
 
-		bool anyAvailable = true;
+		bool noneAvailable = true;
 		for (int j = 0;j < CurrentDodgeList.Count;j++)
 		{
 			if (CheckDodgeRequirements(CurrentDodgeList[j],dodgingFrom))
 			{
 				CurrentDodgeWeights[j] = 1;
-				anyAvailable = false;
+				noneAvailable = false;
 			}
 			else
 				CurrentDodgeWeights[j] = 0;
 		}
-		if (anyAvailable)
+		if (noneAvailable)
 			return false;
 
-		object possible = Squad.TargetHasAttackSegment? Squad.Entity : Entity;
+		object dodgingFromEntity = Squad.TargetHasAttackSegment? Squad.Entity : Entity;
 		ShipDodgeChances sdc = null;
 		for (int i = 0;i < DodgeChances.Count;i++)
 		{
-			if (CheckDodgeCondition(DodgeChances[i],dodgingFrom,possible))
+			if (CheckDodgeCondition(DodgeChances[i],dodgingFrom,dodgingFromEntity))
 			{
 				sdc = DodgeChances[i];
 				break;
@@ -942,12 +942,12 @@ public partial class ShipAIBase : MonoBehaviour
 		// Roulette pick: subtract each weight from a draw up to the total, so a dodge with weight
 		// 0 is never chosen; for weights 2,0,3 and a draw of 4, the first leaves 2, the third
 		// takes it to -1 and is picked.
-		int show = (int)DodgeChoiceDice.GetValue(0,sdc.Totals[index]);
+		int roll = (int)DodgeChoiceDice.GetValue(0,sdc.Totals[index]);
 		ShipDodgeRecord pick = null;
 		for (int i = 0;i < CurrentDodgeWeights.Length;i++)
 		{
-			show -= CurrentDodgeWeights[i];
-			if (show <= 0)
+			roll -= CurrentDodgeWeights[i];
+			if (roll <= 0)
 			{
 				pick = CurrentDodgeList[i];
 				break;
