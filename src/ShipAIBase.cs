@@ -144,7 +144,7 @@ public partial class ShipAIBase : MonoBehaviour
 	float					_findWPTimer;			// Find WPs checks every _searchlightInterval
 	bool					_findWPifNewLeader;		// New Leader state
 
-	Vector3[] _MPPositions;							// was defined out of what ctx2 has
+	Vector3[] _MPPositions;
 
 	bool					_isQuitting;
 	bool					_alreadyDestroyed;
@@ -678,7 +678,7 @@ public partial class ShipAIBase : MonoBehaviour
 			else
 				_localTargetIsShared = false;
 			//	Update child targets for new squad target
-			int key = -1;
+			int segmentIndex = -1;
 			// Targets is rebuilt in step with Entities, so index i in one always matches index i
 			// in the other.
 			Squad.TargetRecord.Targets.Clear();
@@ -687,23 +687,23 @@ public partial class ShipAIBase : MonoBehaviour
 				Transform t = CY.GetTransform(Squad.TargetRecord.Entities[ix]);
 				Squad.TargetRecord.Targets.Add(t);
 				//	A08468: Move any entities with attack_segment tags to the top of the list if this ship should prioritize its order
-				if (key < 0 && CYTagsManager.CheckTag(t.gameObject, _AttackSegmentTag))
-					key = ix;
+				if (segmentIndex < 0 && CYTagsManager.CheckTag(t.gameObject, _AttackSegmentTag))
+					segmentIndex = ix;
 			}
 			//
 			//	Sort this target if an attack segment entity is the first in the list
 			//
-			if (key >= 0)
+			if (segmentIndex >= 0)
 			{
 				Squad.TargetHasAttackSegment = true;
 				// The tagged entity is moved to index 0 in both lists together so they stay
-				// aligned. For example, key 2 in [a,b,s] gives [s,a,b].
-				if (key > 0)
+				// aligned. For example, segmentIndex 2 in [a,b,s] gives [s,a,b].
+				if (segmentIndex > 0)
 				{
-					Transform t = Squad.TargetRecord.Targets[key];
-					object e = Squad.TargetRecord.Entities[key];
-					Squad.TargetRecord.Targets.RemoveAt(key);
-					Squad.TargetRecord.Entities.RemoveAt(key);
+					Transform t = Squad.TargetRecord.Targets[segmentIndex];
+					object e = Squad.TargetRecord.Entities[segmentIndex];
+					Squad.TargetRecord.Targets.RemoveAt(segmentIndex);
+					Squad.TargetRecord.Entities.RemoveAt(segmentIndex);
 					Squad.TargetRecord.Targets.Insert(0, t);
 					Squad.TargetRecord.Entities.Insert(0, e);
 				}
@@ -759,16 +759,16 @@ public partial class ShipAIBase : MonoBehaviour
 		// without changing state.
 		if (_splitIndexTop > 8)
 		{
-			string n = "ShipAIBase.PushPatrolSplit: exceeded allowed number of splits";
-			CYTraceManager.ErrorLine(gameObject, n);
-			Debug.LogError(CYTraceManager.FormatConsoleMessage(gameObject, n));
+			string msg = "ShipAIBase.PushPatrolSplit: exceeded allowed number of splits";
+			CYTraceManager.ErrorLine(gameObject, msg);
+			Debug.LogError(CYTraceManager.FormatConsoleMessage(gameObject, msg));
 			return;
 		}
 		else if (value > 7)
 		{
-			string n = "ShipAIBase.PushPatrolSplit: exceeded allowed number of split routes";
-			CYTraceManager.ErrorLine(gameObject, n);
-			Debug.LogError(CYTraceManager.FormatConsoleMessage(gameObject, n));
+			string msg = "ShipAIBase.PushPatrolSplit: exceeded allowed number of split routes";
+			CYTraceManager.ErrorLine(gameObject, msg);
+			Debug.LogError(CYTraceManager.FormatConsoleMessage(gameObject, msg));
 			return;
 		}
 		_splitIndexTop++;
@@ -776,7 +776,7 @@ public partial class ShipAIBase : MonoBehaviour
 		SplitIndexTopMask = _SplitIndexMask << shift;
 		// The bits are only ORed in, so this assumes the slot is already zero. PopPatrolSplit and
 		// ResetPatrolSplit clear the slot, which keeps that true.
-		SplitIndex |= SplitIndexTopMask & ((uint)value << shift);
+		SplitIndex |= SplitIndexTopMask & (value << shift);
 	}
 	//  remove current split
 	internal void PopPatrolSplit()
