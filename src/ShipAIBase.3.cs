@@ -240,8 +240,7 @@ public partial class ShipAIBase : MonoBehaviour
     }
     // The point is pushed out to the threat's bounds along the direction from the threat centre to
     // the point.
-    position = bigThreat.GetPointOnBounds(position - bigThreat.MyPosition, buffer);
-    return position;
+    return bigThreat.GetPointOnBounds(position - bigThreat.MyPosition, buffer);
   }
 
   ActionEnum Select()
@@ -705,7 +704,7 @@ public partial class ShipAIBase : MonoBehaviour
     // Standoff ships fire only when bridgeGap allows it.
     if (shoot && bridgeGap)
     {
-      TryToShoot(0, false, ClearForWeapon);
+      TryToShoot((int)WeaponTypeEnum.primary, false, ClearForWeapon);
     }
     ClearAsteroids();
     if (!PerformingManeuver)
@@ -913,7 +912,7 @@ public partial class ShipAIBase : MonoBehaviour
     if (shoot)
     {
       // Vulture fires regardless of bridgeGap, unlike the Stingray.
-      TryToShoot(0, true, false);
+      TryToShoot((int)WeaponTypeEnum.primary, true, false);
     }
     ClearAsteroids();
     if (!PerformingManeuver)
