@@ -49,7 +49,7 @@ public partial class ShipAIBase : MonoBehaviour
 				}
 			}
 			// Turns to the target only once it holds the guard point.
-			TryToShoot(0,_attackPhase == AttackEnum.hold);
+			TryToShoot((int)WeaponTypeEnum.primary,_attackPhase == AttackEnum.hold);
 		}
 
 		ClearAsteroids();
@@ -155,7 +155,7 @@ public partial class ShipAIBase : MonoBehaviour
 			}
 		}
 
-		TryToShoot(0,rotate);
+		TryToShoot((int)WeaponTypeEnum.primary,rotate);
 		ClearAsteroids();
 		if (!PerformingManeuver)
 			CheckForDodge();
@@ -250,7 +250,7 @@ public partial class ShipAIBase : MonoBehaviour
 
 		if (shoot)
 		{
-			TryToShoot(0);
+			TryToShoot((int)WeaponTypeEnum.primary);
 			TryMissiles(Target.position - MyPosition);
 		}
 		ClearAsteroids();
@@ -323,7 +323,7 @@ public partial class ShipAIBase : MonoBehaviour
 		}
 
 		if (shoot)
-			TryToShoot(0,false);
+			TryToShoot((int)WeaponTypeEnum.primary,false);
 		ClearAsteroids();
 		if (!PerformingManeuver)
 			CheckForDodge();
@@ -364,7 +364,7 @@ public partial class ShipAIBase : MonoBehaviour
 		}
 
 		if (shoot)
-			TryToShoot(0,false);
+			TryToShoot((int)WeaponTypeEnum.primary,false);
 		ClearAsteroids();
 		if (!PerformingManeuver)
 			CheckForDodge();

@@ -132,7 +132,7 @@ public partial class ShipAIBase : MonoBehaviour
 		_waitingForThreat = true;
 		MOVER.StopMoving(_brakeSpeed);
 		if (Target != null)
-			TryToShoot(0);
+			TryToShoot((int)WeaponTypeEnum.primary);
 		ClearAsteroids();
 		if (!PerformingManeuver)
 			CheckForDodge();

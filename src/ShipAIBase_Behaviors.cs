@@ -26,7 +26,7 @@ public partial class ShipAIBase : MonoBehaviour
             _attackPhase = AttackEnum.radial;
             MOVER.TryBoost(5f, true);
         }
-        TryToShoot(0, true);
+        TryToShoot((int)WeaponTypeEnum.primary, true);
     }
 
     #endregion
