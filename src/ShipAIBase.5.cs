@@ -323,7 +323,7 @@ public partial class ShipAIBase : MonoBehaviour
     }
 
     // Restricted recruiting searches comm range, while the unrestricted pass searches merge range.
-    Collider[] cs = Physics.OverlapSphere(MyPosition, restrict ? CommRange : MergeRange, (int)CYTagsManager.EnemiesMask);
+    Collider[] cs = Physics.OverlapSphere(MyPosition, restrict ? CommRange : MergeRange, CYTagsManager.EnemiesMask);
 
     ShipAIBase ship;
     foreach (Collider c in cs)
@@ -417,7 +417,7 @@ public partial class ShipAIBase : MonoBehaviour
     // SpreadAlert and Recruit share one timer, so either one delays the other.
     CYTimer.Set(ref _recruitTimer, _recruitInterval);
 
-    Collider[] cs = Physics.OverlapSphere(MyPosition, CommRange, (int)CYTagsManager.EnemiesMask);
+    Collider[] cs = Physics.OverlapSphere(MyPosition, CommRange, CYTagsManager.EnemiesMask);
     ShipAIBase ship;
     foreach (Collider c in cs)
     {
