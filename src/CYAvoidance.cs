@@ -565,8 +565,8 @@ public class CYAvoidance : MonoBehaviour
 		_availableSpace[2] = LOS.SpaceBackward;
 		_availableSpace[3] = LOS.SpaceLeft;
 
-		CorrectionEnum coorectionForBestTime = CorrectionEnum.none;
-		CorrectionEnum coorectionForMostSevere = CorrectionEnum.none;
+		CorrectionEnum correctionForBestTime = CorrectionEnum.none;
+		CorrectionEnum correctionForMostSevere = CorrectionEnum.none;
 		float bestTime = 0f;
 		float mostSevere = float.MinValue;
 		
@@ -595,13 +595,13 @@ public class CYAvoidance : MonoBehaviour
 			// time-sorted list.
 			if (i == _collisions.Count - 1) {
 				bestTime = _collisions[i].Time;
-				coorectionForBestTime = correction;
+				correctionForBestTime = correction;
 			}
 
 			// The entry with the highest ThreatLevel wins as most severe.
 			if (_collisions[i].ThreatLevel > mostSevere) {
 				mostSevere = _collisions[i].ThreatLevel;
-				coorectionForMostSevere = correction;
+				correctionForMostSevere = correction;
 			}
 		}
 
@@ -619,9 +619,9 @@ public class CYAvoidance : MonoBehaviour
 			// When no direction rates okay or better, use the latest collision's direction if it
 			// is more than 1.5 s away, else the most severe one.
 			if (bestTime > 1.5f)
-				CurrentDirection = coorectionForBestTime;
+				CurrentDirection = correctionForBestTime;
 			else
-				CurrentDirection = coorectionForMostSevere;
+				CurrentDirection = correctionForMostSevere;
 		}
 	}
 	
