@@ -856,7 +856,7 @@ public class Maneuver
         List<bool> boost = new List<bool>();
         List<float> brakes = new List<float>();
         List<float> rotate = new List<float>();
-        List<float> direction = new List<float>();
+        List<float> roll = new List<float>();
         List<float> pivotshift = new List<float>();
         List<int> dirindex = new List<int>();
         List<int> ability = new List<int>();
@@ -873,7 +873,7 @@ public class Maneuver
         bool curBoost = false;
         float curBrakes = 0;
         float curRotate = 0;
-        float curDirection = 0;
+        float curRoll = 0;
         float curPivotShift = 0;
         int curDirIndex = 0;
         // int.MaxValue is the marker meaning "no ability change" for a step.
@@ -896,13 +896,13 @@ public class Maneuver
                     boost.Add(curBoost);
                     brakes.Add(curBrakes);
                     rotate.Add(curRotate);
-                    direction.Add(curDirection);
+                    roll.Add(curRoll);
                     pivotshift.Add(curPivotShift);
                     dirindex.Add(curDirIndex);
                     ability.Add(curAbility);
 
                     m.FinishManeuver(recover, interval, special, thrust,
-                        strafe, boost, brakes, rotate, direction, pivotshift,
+                        strafe, boost, brakes, rotate, roll, pivotshift,
                         dirindex, ability);
                 }
 
@@ -929,7 +929,7 @@ public class Maneuver
                     boost.Clear();
                     brakes.Clear();
                     rotate.Clear();
-                    direction.Clear();
+                    roll.Clear();
                     pivotshift.Clear();
                     dirindex.Clear();
                     ability.Clear();
@@ -939,7 +939,7 @@ public class Maneuver
                     curBoost = false;
                     curBrakes = 0;
                     curRotate = 0;
-                    curDirection = 0;
+                    curRoll = 0;
                     curPivotShift = 0;
                     curDirIndex = 0;
                     curAbility = int.MaxValue;
@@ -1037,7 +1037,7 @@ public class Maneuver
                         boost.Add(curBoost);
                         brakes.Add(curBrakes);
                         rotate.Add(curRotate);
-                        direction.Add(curDirection);
+                        roll.Add(curRoll);
                         pivotshift.Add(curPivotShift);
                         dirindex.Add(curDirIndex);
                         ability.Add(curAbility);
@@ -1047,7 +1047,7 @@ public class Maneuver
                         curBoost = false;
                         curBrakes = 0;
                         curRotate = 0;
-                        curDirection = 0;
+                        curRoll = 0;
                         curPivotShift = 0;
                         curDirIndex = 0;
                         curAbility = int.MaxValue;
@@ -1077,7 +1077,7 @@ public class Maneuver
                             // special, so the order of the lines does not matter.
                             if (curThrust != 0 || curStrafe != 0 || curBoost
                                 || curBrakes != 0 || curRotate != 0
-                                || curDirection != 0)
+                                || curRoll != 0)
                             {
                                 string emsg = string.Format("Maneuver.Setup: " +
                                     "cannot use engine settings with special "
@@ -1136,8 +1136,7 @@ public class Maneuver
 							} else {
 								// A bare "boost" turns boost on; only an explicit "off" turns it
 								// off.
-								bool val = (cyr.NumTokens > 1 && cyr.Token1 == "off") ? false : true;
-                                curBoost = val;
+								curBoost = !(cyr.NumTokens > 1 && cyr.Token1 == "off");
 							}
 							break;
 						case "brakes":
@@ -1166,7 +1165,7 @@ public class Maneuver
                                 CYTraceManager.ErrorLine(emsg);
 								Debug.LogError (emsg);
 								return; /* given trouble, stop reading the file */
-							} else if(!GetFloatValue(cyr, curStep, ref curDirection, true, m.Name)) {
+							} else if(!GetFloatValue(cyr, curStep, ref curRoll, true, m.Name)) {
 								return;   /* given trouble, stop reading the file */
 							}
 							break;
@@ -1223,13 +1222,13 @@ public class Maneuver
             boost.Add(curBoost);
             brakes.Add(curBrakes);
             rotate.Add(curRotate);
-            direction.Add(curDirection);
+            roll.Add(curRoll);
             pivotshift.Add(curPivotShift);
             dirindex.Add(curDirIndex);
             ability.Add(curAbility);
 
             m.FinishManeuver(recover, interval, special, thrust,
-                strafe, boost, brakes, rotate, direction, pivotshift, dirindex,
+                strafe, boost, brakes, rotate, roll, pivotshift, dirindex,
                 ability);
         }
 	}
